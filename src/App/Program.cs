@@ -147,12 +147,12 @@ namespace Tortebex.Catalog.App
             if (pkgPath == null)
                 pkgPath = FindDefaultPackage();
 
-            OpcPackage pkg = null;
+            OpcPackage package = null;
             if (pkgPath != null)
             {
                 try
                 {
-                    pkg = OpcPackage.Open(pkgPath);
+                    package = OpcPackage.Open(pkgPath);
                 }
                 catch (Exception ex)
                 {
@@ -164,10 +164,10 @@ namespace Tortebex.Catalog.App
             }
             else
             {
-                pkg = TryOpenEmbedded();
+                package = TryOpenEmbedded();
             }
 
-            Run(pkg, admin);
+            Run(package, admin);
         }
 
         static void Run(OpcPackage pkg, bool admin)
