@@ -22,6 +22,9 @@ namespace Tortebex.Catalog.Core
         static string S(object o) { return o != null ? Convert.ToString(o, CultureInfo.InvariantCulture) : ""; }
         static bool Eq(object a, object b) { return string.Equals(S(a), S(b), StringComparison.OrdinalIgnoreCase); }
         static double D(object o) { return Convert.ToDouble(o, CultureInfo.InvariantCulture); }
+        /// <summary>A list rule value as an array, whether the serializer gave object[] or, as
+        /// Mono's does, an ArrayList; null for a single value.</summary>
+        public static object[] ValueList(object v) { var l = v as System.Collections.IList; return l == null ? null : l.Cast<object>().ToArray(); }
 
         public bool CondMatches(RuleCond c, Dictionary<string, object> p)
         {
@@ -36,7 +39,7 @@ namespace Tortebex.Catalog.Core
                 case "ne": return !Eq(val, c.Value);
                 case "in":
                     {
-                        var arr = c.Value as object[];
+                        var arr = ValueList(c.Value);
                         return arr != null && arr.Any(x => Eq(val, x));
                     }
                 // The numeric operators convert both sides with invariant culture; a value that is
@@ -47,7 +50,7 @@ namespace Tortebex.Catalog.Core
                 case "le": return D(val) <= D(c.Value);
                 case "between":
                     {
-                        var arr = c.Value as object[];
+                        var arr = ValueList(c.Value);
                         return arr != null && arr.Length == 2 && D(val) >= D(arr[0]) && D(val) <= D(arr[1]);
                     }
             }

@@ -98,9 +98,8 @@ namespace Tortebex.Catalog.Core
                         var dst = Path.Combine(staging, v.step.Replace('/', '\\'));
                         Directory.CreateDirectory(Path.GetDirectoryName(dst));
                         var resolved = ResolveStepFile(stepDir, Path.GetFileName(v.step.Replace('/', '\\')));
-                        // This copy has no overwrite flag, so two variants sharing one STEP file
-                        // make it throw and the whole build fails through the catch below.
-                        File.Copy(Path.Combine(stepDir, resolved), dst);
+                        // Variants may share one STEP file, so a copy already there is overwritten.
+                        File.Copy(Path.Combine(stepDir, resolved), dst, true);
                     }
                     // 2 attachments
                     foreach (var at in attachments ?? new List<BuildAttachmentSpec>())

@@ -67,7 +67,7 @@ namespace Tortebex.Catalog.Core
             }
             // Only array values are compared with the declared values, as invariant strings; a
             // single value is not checked.
-            if (c.Value is object[] arr)
+            if (Configurator.ValueList(c.Value) is object[] arr)
             {
                 var vals = (p.values ?? new List<object>()).Select(x => S(x)).ToList();
                 foreach (var av in arr) if (!vals.Contains(S(av))) issues.Add(new ValidationIssue { Severity = "WARNING", Message = "规则值不在参数取值内: " + S(av), Target = seriesCode + " / " + c.Param });
@@ -80,7 +80,7 @@ namespace Tortebex.Catalog.Core
             if (a.Op == "eq" && b.Op == "ne" && S(a.Value) == S(b.Value)) return true;
             if (a.Op == "ne" && b.Op == "eq" && S(a.Value) == S(b.Value)) return true;
             // An empty in list is not reported here.
-            if (a.Op == "eq" && b.Op == "in" && b.Value is object[] arr && arr.Length != 0 && !arr.Any(x => S(x) == S(a.Value))) return true;
+            if (a.Op == "eq" && b.Op == "in" && Configurator.ValueList(b.Value) is object[] arr && arr.Length != 0 && !arr.Any(x => S(x) == S(a.Value))) return true;
             return false;
         }
     }

@@ -142,9 +142,8 @@ namespace Tortebex.Catalog.Core
                             {
                                 // Values are compared as invariant-culture strings, so a rule
                                 // value of 16 matches an option stored as a different numeric type
-                                // or as the text "16". The cast requires the rule value to be an
-                                // object array.
-                                List<string> allowedStr = ((object[])r1.Then.Value).Select(delegate(object x) { return Convert.ToString(x, CultureInfo.InvariantCulture); }).ToList();
+                                // or as the text "16". The rule value must be a list.
+                                List<string> allowedStr = Configurator.ValueList(r1.Then.Value).Select(delegate(object x) { return Convert.ToString(x, CultureInfo.InvariantCulture); }).ToList();
                                 bool ok = vals.Count > 0 && vals.All(delegate(object x) { return allowedStr.Contains(Convert.ToString(x, CultureInfo.InvariantCulture)); });
                                 check("规则过滤生效 (" + ms.code + ": " + r1.If.Param + "=" + Convert.ToString(r1.If.Value) + " → " + r1.Then.Param + " 仅 " + vals.Count + " 值)", ok);
                             }
