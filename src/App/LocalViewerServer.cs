@@ -68,6 +68,8 @@ namespace Tortebex.Catalog.App
             var parts = requestLine.Split(' ');
             string path = parts.Length >= 2 ? parts[1] : "/";
             int q = path.IndexOf('?'); if (q >= 0) path = path.Substring(0, q);
+            // PublishStep escapes file names in its URL, so the path is unescaped before lookup.
+            path = Uri.UnescapeDataString(path);
             // The bare root serves the viewer page so the default URL needs no path.
             if (path == "/") path = "/STEPViewer/index.html";
 
@@ -75,10 +77,10 @@ namespace Tortebex.Catalog.App
             string rel;
             if (path.StartsWith("/step/", StringComparison.OrdinalIgnoreCase)) {
                 baseDir = _stepDir;
-                rel = path.Substring("/step/".Length).Replace('/', '\\');
+                rel = path.Substring("/step/".Length).Replace('/', Path.DirectorySeparatorChar);
             } else {
                 baseDir = _viewerRoot;
-                rel = path.Substring(1).Replace('/', '\\');
+                rel = path.Substring(1).Replace('/', Path.DirectorySeparatorChar);
             }
             string fsPath = Path.GetFullPath(Path.Combine(baseDir, rel));
             byte[] body; string status = "200 OK"; string ctype = "application/octet-stream";

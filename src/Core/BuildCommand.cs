@@ -117,9 +117,10 @@ namespace Tortebex.Catalog.Core
                     foreach (BuildAttachmentSpec a in atts)
                     {
                         if (string.IsNullOrEmpty(a.source)) continue;
-                        // Source paths in the meta file use '/'; they are converted to the Windows
-                        // separator before the file check.
-                        string srcPath = Path.Combine(sourceDir, a.source.Replace('/', '\\'));
+                        // Source paths in the meta file use '/'; they are converted to the system
+                        // separator ('\\' on Windows) before the file check, which Mono's
+                        // File.Exists does not map.
+                        string srcPath = Path.Combine(sourceDir, a.source.Replace('/', Path.DirectorySeparatorChar));
                         if (!File.Exists(srcPath)) { r.Warnings.Add("附件缺失, 跳过: " + a.source); continue; }
                         string pkgPath;
                         // Manuals are grouped per series. Other kinds share docs/<kind>/, so files
