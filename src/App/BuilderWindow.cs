@@ -10,6 +10,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using Tortebex.Catalog.Core;
+using Rule = Tortebex.Catalog.Core.Rule;
 
 namespace Tortebex.Catalog.App
 {
@@ -269,7 +270,8 @@ namespace Tortebex.Catalog.App
                         Code = p.code, NameZh = p.nameZh ?? "", NameEn = p.nameEn ?? "",
                         Unit = p.unit ?? "", Type = p.type == "number" ? "number" : "enum",
                         Values = string.Join(",", (p.values ?? new List<object>()).Select(x => Convert.ToString(x, CultureInfo.InvariantCulture))),
-                        Keywords = p.keywords ?? ""
+                        Keywords = p.keywords ?? "",
+                        Display = FormatDisplay(p.display)
                     });
                 }
                 _gridParams.ItemsSource = _paramRows;
@@ -300,7 +302,7 @@ namespace Tortebex.Catalog.App
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(tmp));
                         File.WriteAllBytes(tmp, pkg.ReadAsset(a.path));
-                        _attRows.Add(new AttachmentRow { Kind = a.kind, Lang = a.lang ?? "", Source = tmp, Model = "" });
+                        _attRows.Add(new AttachmentRow { Kind = a.kind, Lang = a.lang ?? "", Source = tmp, Model = a.model ?? "" });
                     }
                     catch { }
                 }
@@ -609,8 +611,7 @@ namespace Tortebex.Catalog.App
 
         private SeriesMeta BuildMetaFromUi()
         {
-            // This builds the same series shape as DoBuild but keeps names exactly as typed and
-            // includes display mappings, which DoBuild leaves out.
+            // This builds the same series shape as DoBuild but keeps names exactly as typed.
             var series = new Series
             {
                 code = _tbSeriesCode.Text.Trim(),
@@ -721,9 +722,9 @@ namespace Tortebex.Catalog.App
         /// <summary>规则值对象(单列表或单标量)转 CSV 字符串</summary>
         private static string ValToStr(object v)
         {
-            // A rule value is either an object array (from "in") or a single scalar; arrays become
+            // A rule value is either a list (from "in") or a single scalar; lists become
             // comma-joined text so they round-trip through ParseValues.
-            var arr = v as object[];
+            var arr = Configurator.ValueList(v);
             if (arr != null) return string.Join(",", arr.Select(x => Convert.ToString(x, CultureInfo.InvariantCulture)));
             return v == null ? "" : Convert.ToString(v, CultureInfo.InvariantCulture);
         }
@@ -814,7 +815,8 @@ namespace Tortebex.Catalog.App
                     unit = p.Unit ?? "",
                     type = p.Type == "number" ? "number" : "enum",
                     keywords = p.Keywords ?? "",
-                    values = ParseValues(p.Values ?? "")
+                    values = ParseValues(p.Values ?? ""),
+                    display = ParseDisplay(p.Display ?? "")
                 }).ToList(),
                 rules = _ruleRows.Select(BuildRule).Where(r => r != null).ToList(),
                 naming = new Naming { stepNameTemplate = "{model}.step" },

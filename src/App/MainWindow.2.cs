@@ -39,6 +39,7 @@ namespace Tortebex.Catalog.App
         private TextBlock _pkgInfo;
         private Button _btnDownload;
         private Button _btnDownloadPdf;
+        private Button _btnOpenPdf;
         private Button _btnAddCart;
         private Button _btnOpen;
         private Button _btnLang;
@@ -78,9 +79,6 @@ namespace Tortebex.Catalog.App
         public MainWindow(OpcPackage pkg, bool admin)
         {
             _pkg = pkg;
-            // An empty genApi turns off every online generation path; the trailing slash is
-            // trimmed so paths such as "/gen" can be appended directly.
-            _genApi = string.IsNullOrEmpty(pkg.Catalog.genApi) ? "" : pkg.Catalog.genApi.TrimEnd('/');
             _admin = admin;
             Width = 1280; Height = 840; MinWidth = 900; MinHeight = 560;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -133,6 +131,7 @@ namespace Tortebex.Catalog.App
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
             _tree = new TreeView();
+            _tree.SelectedItemChanged += TreeSelected;
             Grid.SetColumn(_tree, 0);
             grid.Children.Add(_tree);
             grid.Children.Add(MakeSplitter(1));
@@ -158,6 +157,8 @@ namespace Tortebex.Catalog.App
             _btnGenFmt = new ComboBox { Width = 108, Margin = new Thickness(0, 0, 8, 0), Visibility = Visibility.Collapsed, ItemsSource = new[] { new ComboItem("zip", "全格式 zip"), new ComboItem("step", "STEP"), new ComboItem("parasolid", "Parasolid"), new ComboItem("iges", "IGES"), new ComboItem("stl", "STL") }, SelectedIndex = 0 };
             _btnDownloadPdf = new Button { Padding = new Thickness(14, 6, 14, 6), FontSize = 13, Visibility = Visibility.Collapsed, Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(233, 236, 239)), Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(51, 51, 51)), BorderBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(204, 204, 204)), BorderThickness = new Thickness(1), Cursor = Cursors.Hand };
             _btnDownloadPdf.Click += (s, e) => DownloadDatasheet();
+            _btnOpenPdf = new Button { Padding = _btnDownloadPdf.Padding, FontSize = 13, Margin = new Thickness(8, 0, 0, 0), Visibility = Visibility.Collapsed, Background = _btnDownloadPdf.Background, Foreground = _btnDownloadPdf.Foreground, BorderBrush = _btnDownloadPdf.BorderBrush, BorderThickness = new Thickness(1), Cursor = Cursors.Hand };
+            _btnOpenPdf.Click += (s, e) => OpenDatasheet();
             _btnAddCart = new Button { Padding = new Thickness(14, 6, 14, 6), FontSize = 13, Margin = new Thickness(0, 0, 8, 0), Visibility = Visibility.Collapsed, Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(233, 236, 239)), Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(51, 51, 51)), BorderBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(204, 204, 204)), BorderThickness = new Thickness(1), Cursor = Cursors.Hand };
             // A standard variant takes priority; a parametric result goes into the cart only when
             // no variant matched.
@@ -165,6 +166,7 @@ namespace Tortebex.Catalog.App
             btnRow.Children.Add(_btnDownload);
             btnRow.Children.Add(_btnGenFmt);
             btnRow.Children.Add(_btnDownloadPdf);
+            btnRow.Children.Add(_btnOpenPdf);
             btnRow.Children.Add(_btnAddCart);
             optPanel.Children.Add(btnRow);
             Grid.SetColumn(optPanel, 2);
@@ -362,6 +364,9 @@ namespace Tortebex.Catalog.App
 
         private void LoadPackageIntoUi()
         {
+            // An empty genApi turns off every online generation path; the trailing slash is
+            // trimmed so paths such as "/gen" can be appended directly.
+            _genApi = string.IsNullOrEmpty(_pkg.Catalog.genApi) ? "" : _pkg.Catalog.genApi.TrimEnd('/');
             _search = new SearchEngine(_pkg.Catalog);
             _tree.Items.Clear();
             foreach (var cat in _pkg.Catalog.categories)
@@ -377,9 +382,6 @@ namespace Tortebex.Catalog.App
                 node.IsExpanded = true;
                 _tree.Items.Add(node);
             }
-            // This subscribes again on every load, so after a second package the handler runs more
-            // than once for each selection change.
-            _tree.SelectedItemChanged += TreeSelected;
             _pkgInfo.Text = string.Format("{0} v{1}", _pkg.Catalog.catalogName, _pkg.Catalog.catalogVersion);
             RefreshCrossRef();
             _status.Text = _lang.T("请选择产品系列", "Select a series");
@@ -402,6 +404,7 @@ namespace Tortebex.Catalog.App
             // A null attachments list counts as empty here; the datasheet button is shown only
             // when the series has a datasheet.
             _btnDownloadPdf.Visibility = (s.attachments ?? new List<Attachment>()).Any(a => a.kind == "datasheet") ? Visibility.Visible : Visibility.Collapsed;
+            _btnOpenPdf.Visibility = _btnDownloadPdf.Visibility;
             _cfg = new Configurator(s);
             _sel.Clear(); _boxes.Clear();
             _paramPanel.Children.Clear();
@@ -1141,12 +1144,10 @@ namespace Tortebex.Catalog.App
         private List<SearchEngine.SearchItem> _searchResult;
         private void JumpToSelected()
         {
-            if (!(_searchGrid.SelectedItem is System.Data.DataRowView) || _searchResult == null) return;
-            // The grid index matches _searchResult because both are built from the same list in
-            // the same order with no sorting in between.
-            var idx = _searchGrid.SelectedIndex;
-            if (idx < 0 || idx >= _searchResult.Count) return;
-            NavigateToModel(_searchResult[idx].ModelCode);
+            // The model code is read from the selected row itself, since sorting by a column header
+            // reorders the grid away from _searchResult.
+            var dr = _searchGrid.SelectedItem as System.Data.DataRowView;
+            if (dr != null) NavigateToModel(Convert.ToString(dr["ModelCode"]));
         }
 
         // ---------- 跨品牌参考(平替对照) ----------
@@ -1277,6 +1278,7 @@ namespace Tortebex.Catalog.App
             _btnOpen.Content = _lang.T("打开数据包", "Open Catalog");
             _btnDownload.Content = _lang.T("下载 STEP", "Download STEP");
             _btnDownloadPdf.Content = _lang.T("下载 PDF", "Download PDF");
+            _btnOpenPdf.Content = _lang.T("查看数据表", "View Datasheet");
             _btnLang.Content = _lang.Code == "zh" ? "EN" : "中";
             _btnAdmin.Content = _lang.T("维护入口", "Admin");
             if (_btnBrowser3D != null) _btnBrowser3D.Content = _lang.T("在浏览器中打开 3D 预览", "Open 3D Preview in Browser");
@@ -1306,9 +1308,9 @@ namespace Tortebex.Catalog.App
             {
                 var lbl = row.Children.OfType<TextBlock>().FirstOrDefault();
                 var cb = row.Children.OfType<ComboBox>().FirstOrDefault();
-                // Items are rebuilt from their stored values, so labels follow the new language;
-                // SelectedItem is not set again here.
-                if (lbl != null && cb != null) { lbl.Text = ParamLabel((ParameterDef)cb.Tag); if (cb.ItemsSource != null) { var p = (ParameterDef)cb.Tag; var lst = ((System.Collections.IEnumerable)cb.Items).OfType<ComboItem>().ToList(); cb.ItemsSource = lst.Select(x => new ComboItem(x.Value, DisplayText(p, x.Value))).ToList(); } }
+                // Only the label is set here; RefreshOptions below relabels the items, keeping _sel
+                // and the selection.
+                if (lbl != null && cb != null) lbl.Text = ParamLabel((ParameterDef)cb.Tag);
             }
             // 参数表列标题跟随语言
             if (_grid != null && _grid.Columns.Count > 0 && _series != null)
@@ -1325,7 +1327,7 @@ namespace Tortebex.Catalog.App
             // 工具栏包名跟随语言
             if (_pkgInfo != null && _pkg != null) _pkgInfo.Text = string.Format("{0} v{1}", _lang.T(_pkg.Catalog.catalogName, _pkg.Catalog.catalogNameEn), _pkg.Catalog.catalogVersion);
             // 刷新选型状态栏消息
-            if (_status != null && _cfg != null) TryUpdateSelection();
+            RefreshOptions();
         }
     }
 }

@@ -10,7 +10,11 @@ using System.IO.Compression;
 namespace Tortebex.Catalog.App {
 public class CartItem : System.ComponentModel.INotifyPropertyChanged {
     public bool IsStandard = true;
-    public string ModelCode, SeriesCode, SeriesName, StepPath, ParamsSummary;
+    public string SeriesCode, StepPath;
+    // The cart grid binds these three, and WPF bindings read properties only.
+    public string ModelCode { get; set; }
+    public string SeriesName { get; set; }
+    public string ParamsSummary { get; set; }
     public Dictionary<string, object> Params;
     private int _qty = 1;
     /// <summary>
