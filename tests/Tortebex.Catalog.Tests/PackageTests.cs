@@ -24,14 +24,15 @@ namespace Tortebex.Catalog.Tests
                 "{'modelCode':'A','params':{'bore':25},'step':'step/a.step'},{'modelCode':'B','params':{'bore':25,'mount':'LB'},'step':'step/gone.step'}]";
             string rules = "'rules':[{'If':{'Param':'size','Op':'eq','Value':1},'Then':{'Param':'bore','Op':'eq','Value':16}}," +
                 "{'If':{'Param':'bore','Op':'eq','Value':16},'Then':{'Param':'mount','Op':'in','Value':['FA','XX']}}," +
-                "{'If':{'Param':'mount','Op':'eq','Value':'FA'},'Then':{'Param':'mount','Op':'ne','Value':'FA'}}]";
+                "{'If':{'Param':'mount','Op':'eq','Value':'FA'},'Then':{'Param':'mount','Op':'ne','Value':'FA'}}," +
+                "{'If':{'Param':'mount','Op':'eq','Value':'FA'},'Then':{'Param':'mount','Op':'in','Value':['LB']}}]";
             using (var pkg = Fixture.Zip(Catalog("{'code':'S'," + Params + "," + rules + "," + variants + "}"), "step/a.step"))
             {
                 var msgs = PackageValidator.Validate(pkg).Select(i => i.Severity + " " + i.Message).ToList();
                 Assert.Equal(new[]
                 {
                     "ERROR 变体缺少参数: mount", "ERROR STEP 文件缺失", "ERROR 型号编码重复 x2", "ERROR 规则引用了不存在的参数: size",
-                    "WARNING 规则值不在参数取值内: XX", "WARNING 规则条件自相矛盾 (If/Then 同一参数互斥)"
+                    "WARNING 规则值不在参数取值内: XX", "WARNING 规则条件自相矛盾 (If/Then 同一参数互斥)", "WARNING 规则条件自相矛盾 (If/Then 同一参数互斥)"
                 }, msgs);
             }
         }
