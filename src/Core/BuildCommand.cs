@@ -118,8 +118,8 @@ namespace Tortebex.Catalog.Core
                     {
                         if (string.IsNullOrEmpty(a.source)) continue;
                         // Source paths in the meta file use '/'; they are converted to the system
-                        // separator ('\\' on Windows) before the file check, which Mono's
-                        // File.Exists does not map.
+                        // separator (a backslash on Windows) before the file check, since Mono's
+                        // File.Exists does not map backslashes.
                         string srcPath = Path.Combine(sourceDir, a.source.Replace('/', Path.DirectorySeparatorChar));
                         if (!File.Exists(srcPath)) { r.Warnings.Add("附件缺失, 跳过: " + a.source); continue; }
                         string pkgPath;
