@@ -896,16 +896,17 @@ namespace Tortebex.Catalog.App
         }
         private void UpdateCartBadge()
         {
-            _btnCart.Content = _lang.T("清单 (" + _cart.Count + ")", "Cart (" + _cart.Count + ")");
-            if (_cartWin != null) _cartWin.Refresh();
+            // An open cart window re-reads the list and then reports back through SetCartBadge.
+            if (_cartWin != null) _cartWin.Refresh(); else SetCartBadge();
         }
+        private void SetCartBadge() { _btnCart.Content = _lang.T("清单 (" + _cart.Count + ")", "Cart (" + _cart.Count + ")"); }
         private void OpenCart()
         {
             if (_cartWin == null)
             {
                 // The window shares the same _cart list, so changes made there are seen here
-                // directly; UpdateCartBadge is how it reports back.
-                _cartWin = new CartWindow(_cart, UpdateCartBadge, DownloadCartZip);
+                // directly; SetCartBadge is how it reports back.
+                _cartWin = new CartWindow(_cart, SetCartBadge, DownloadCartZip);
                 // Clearing the field on close makes the next OpenCart create a new window.
                 _cartWin.Closed += (s, e) => { _cartWin = null; };
             }
@@ -936,6 +937,8 @@ namespace Tortebex.Catalog.App
                     try { genZip = await GenBatch(nonStd); }
                     catch (Exception ex) { return _lang.T("非标生成失败: ", "Generation failed: ") + ex.Message; }
                 }
+                // The dialog has already confirmed replacing an existing file, which Create refuses.
+                File.Delete(dlg.FileName);
                 using (var z = System.IO.Compression.ZipFile.Open(dlg.FileName, System.IO.Compression.ZipArchiveMode.Create))
                 {
                     // 先把API回来的zip内容接进来

@@ -210,7 +210,7 @@ namespace Tortebex.Catalog.Core
         /// sel 必须是该系列参数的完整取值。失败给明确错因,最近合法解由 NearestStandard 取。</summary>
         public static ParamResult Generate(Series s, Configurator cfg, Dictionary<string, object> sel)
         {
-            ParamResult r = new ParamResult { Params = sel };
+            ParamResult r = new ParamResult { Params = new Dictionary<string, object>(sel) };
             // This is a quick check on the count only; ValidateCombo still requires each parameter
             // by name.
             if (sel.Count < (s.parameters ?? new List<ParameterDef>()).Count) { r.Error = "param"; return r; }

@@ -1,7 +1,8 @@
 // Stand-in for the online model-generation service (a CAD system) that MainWindow calls through
 // the catalogue's genApi: POST /gen, GET /status, GET /download, POST /gen-batch, GET /files.
 // Jobs are done at once; a "generated" STEP is a text whose header names the model and its
-// parameters, with no geometry. Start: GenService.exe <port>, listening on 127.0.0.1 only.
+// parameters, with no geometry, sent as well for each other format the window offers (parasolid,
+// iges, stl). Start: GenService.exe <port>, listening on 127.0.0.1 only.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -59,7 +60,7 @@ namespace GenService
                 case "GET /download":
                     var item = Jobs.Values.SelectMany(j => j.Items).LastOrDefault(i => i.series == q["series"] && i.model == q["code"]);
                     if (item == null) { Send(ctx, 404, "text/plain", Encoding.UTF8.GetBytes("no such job")); return; }
-                    if (q["fmt"] == "step") Send(ctx, 200, "application/octet-stream", Encoding.UTF8.GetBytes(Step(item)));
+                    if (new[] { "step", "parasolid", "iges", "stl" }.Contains(q["fmt"])) Send(ctx, 200, "application/octet-stream", Encoding.UTF8.GetBytes(Step(item)));
                     else if (q["fmt"] == null) Send(ctx, 200, "application/zip", Zip(new[] { item }, false));
                     else Send(ctx, 415, "text/plain", Encoding.UTF8.GetBytes("format not offered: " + q["fmt"]));
                     return;

@@ -37,7 +37,10 @@ namespace Tortebex.Catalog.Tests
                 var std = ParametricEngine.Generate(kc, cfg, Fixture.Sel("bore", 20, "stroke", 50, "mount", "F"));
                 Assert.True(std.IsStandard);
                 Assert.Equal("KC20-050F", std.Variant.modelCode);
-                var non = ParametricEngine.Generate(kc, cfg, Fixture.Sel("bore", 32, "stroke", 65, "mount", "L"));
+                var sel = Fixture.Sel("bore", 32, "stroke", 65, "mount", "L");
+                var non = ParametricEngine.Generate(kc, cfg, sel);
+                sel.Clear(); // the window clears its selection on the next series; the result keeps its own
+                Assert.Equal(65, non.Params["stroke"]);
                 Assert.Equal("KC32-065L", non.ModelCode);
                 Assert.False(non.IsStandard);
                 Assert.Null(non.Error);
