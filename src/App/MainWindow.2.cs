@@ -383,12 +383,21 @@ namespace Tortebex.Catalog.App
                 _tree.Items.Add(node);
             }
             _pkgInfo.Text = string.Format("{0} v{1}", _pkg.Catalog.catalogName, _pkg.Catalog.catalogVersion);
+            // Series, configurator, current model, its buttons and preview surfaces are reset so
+            // nothing from the old package is used or shown with the new catalog.
+            _series = null; _cfg = null; _curVariant = null; _curParam = null; _curModelCode = null; _curStepBytes = null;
+            _paramPanel.Children.Clear(); _boxes.Clear(); _sel.Clear();
+            _ranges.Clear(); _rangeBoxes.Clear(); _rangePanel.Children.Clear(); _gridDt = null; _grid.ItemsSource = null; _grid.Columns.Clear(); _searchGrid.ItemsSource = null;
+            _btnDownload.Visibility = _btnAddCart.Visibility = _btnDownloadPdf.Visibility = _btnOpenPdf.Visibility = Visibility.Collapsed; if (_btnGenFmt != null) _btnGenFmt.Visibility = Visibility.Collapsed;
+            _viewer.Clear(); _viewer.Visibility = Visibility.Visible; _helixView.Visibility = _webView2.Visibility = _fallbackPanel.Visibility = Visibility.Collapsed; if (_viewerHint != null) _viewerHint.Visibility = Visibility.Collapsed;
+            _dimImage.Source = null; _manualPanel.Children.Clear(); _modelTitle.Text = "";
+            // Emptying the brand list makes RefreshCrossRef fill it from the new package; the
+            // selection is dropped first so Clear itself raises no SelectionChanged.
+            if (_crossBrand != null) { _crossBrand.SelectedIndex = -1; _crossBrand.Items.Clear(); }
             RefreshCrossRef();
             _status.Text = _lang.T("请选择产品系列", "Select a series");
-            // Series and configurator are reset so nothing from the old package is used with the
-            // new catalog.
-            _series = null; _cfg = null;
-            _paramPanel.Children.Clear(); _boxes.Clear(); _sel.Clear();
+            // The tree headers and package label follow the language in force.
+            ApplyLang();
         }
 
         private void TreeSelected(object sender, RoutedPropertyChangedEventArgs<object> e)
@@ -423,8 +432,7 @@ namespace Tortebex.Catalog.App
                 sp.Children.Add(cb);
                 _paramPanel.Children.Add(sp);
                 _boxes[p.code] = cb;
-                // Only number and range parameters get min/max boxes; InRange later applies
-                // filters to "number" parameters only.
+                // Only number and range parameters get min/max boxes, and InRange filters by them.
                 if (p.type == "number" || p.type == "range")
                 {
                     _rangePanel.Children.Add(new TextBlock { Text = ParamLabel(p) + " ", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0) });
@@ -498,18 +506,20 @@ namespace Tortebex.Catalog.App
             // Clearing the text removes the value; the refresh runs only if something was actually
             // removed, so leaving an empty box costs nothing.
             if (txt.Length == 0) { if (_sel.ContainsKey(p.code)) { _sel.Remove(p.code); RefreshOptions(); } return; }
-            double d;
+            double d; bool rejected = false;
             if (double.TryParse(txt, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d))
             {
                 object v = d;
                 // A value is stored only when it passes the domain check (range and step); _sel is
                 // left alone when the same value is already there.
                 if (ParametricEngine.DomainValid(p, v)) { if (!_sel.ContainsKey(p.code) || !EqStr(_sel[p.code], v)) _sel[p.code] = v; }
-                else _status.Text = _lang.T("输入超出范围或与步长不符", "Out of range or not aligned to step");
+                else rejected = true;
             }
             // The refresh also runs after a failed parse or a rejected value, so the box goes back
             // to showing the value that is actually in effect.
             RefreshOptions(); // 无论成功否都刷新, 使面板显示当前有效值
+            // The rejection is reported after the refresh, whose own status would hide it.
+            if (rejected) _status.Text = _lang.T("输入超出范围或与步长不符", "Out of range or not aligned to step");
         }
 
         private void RefreshOptions()
@@ -720,7 +730,7 @@ namespace Tortebex.Catalog.App
         /// <summary>降级面板 + 打开外部浏览器预览(方案A)。</summary>
         private void FallbackToBrowser(Variant v)
         {
-            _helixView.Visibility = Visibility.Collapsed; _webView2.Visibility = Visibility.Collapsed;
+            _helixView.Visibility = Visibility.Collapsed; _webView2.Visibility = Visibility.Collapsed; _viewer.Visibility = Visibility.Collapsed;
             _fallbackPanel.Visibility = Visibility.Visible;
             _curStepName = Path.GetFileName((v.step ?? "").Replace('\\', '/'));
             // ReadAsset can throw here; this is outside any catch in this method, so the exception
@@ -778,9 +788,8 @@ namespace Tortebex.Catalog.App
             foreach (var rg in _ranges)
             {
                 var p = _series.parameters.FirstOrDefault(x => x.code == rg.Key);
-                // Only "number" parameters are filtered here; a range set on a "range" parameter
-                // is ignored.
-                if (p == null || p.type != "number") continue;
+                // Number and range parameters, the ones given min/max boxes, are filtered here.
+                if (p == null || (p.type != "number" && p.type != "range")) continue;
                 object o;
                 // A variant without a value for the parameter passes the filter instead of being
                 // removed.

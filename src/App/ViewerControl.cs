@@ -18,6 +18,7 @@ namespace Tortebex.Catalog.App
         Point _last;
         bool _dragging;
         double _theta = 0.6, _phi = 0.9, _dist = 300;
+        Point3D _centre;
 
         /// <summary>
         /// Two fixed directional lights sit in the same group as the meshes. Clear keeps them, so a
@@ -105,8 +106,9 @@ namespace Tortebex.Catalog.App
                 // winding still draw.
                 _root.Children.Add(new GeometryModel3D(mesh, mat) { BackMaterial = mat });
             }
-            double minx, miny, minz, rx, rz;
-            StepMesh.Bounds(cyls, out minx, out miny, out minz, out rx, out rz);
+            double cx, cy, cz, rx, rz;
+            StepMesh.Bounds(cyls, out cx, out cy, out cz, out rx, out rz);
+            _centre = new Point3D(cx, cy, cz);
             // The camera distance fits the part size with a floor of 120. For example, rx=40,
             // rz=200 gives max(120, 200, 320) = 320.
             _dist = Math.Max(120, Math.Max(rx * 5, rz * 1.6));
@@ -115,15 +117,15 @@ namespace Tortebex.Catalog.App
         }
 
         /// <summary>
-        /// Puts the camera on a sphere of radius _dist around the origin and always aims it at the
-        /// origin.
+        /// Puts the camera on a sphere of radius _dist around the parts' centre and always aims it at
+        /// that centre.
         /// </summary>
         void UpdateCamera()
         {
             double x = _dist * Math.Sin(_theta) * Math.Cos(_phi);
             double y = _dist * Math.Sin(_phi);
             double z = _dist * Math.Cos(_theta) * Math.Cos(_phi);
-            _cam.Position = new Point3D(x, y, z);
+            _cam.Position = _centre + new Vector3D(x, y, z);
             _cam.LookDirection = new Vector3D(-x, -y, -z);
         }
     }
