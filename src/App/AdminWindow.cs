@@ -47,7 +47,11 @@ namespace Tortebex.Catalog.App
             buildBtn.Click += (s, e) =>
             {
                 var bw = new BuilderWindow(_owner);
+                var before = _owner.Package;
                 bw.ShowDialog();
+                // The builder may have loaded its output into the owner, replacing the package.
+                RefreshInfo();
+                if (_owner.Package != before) _report.Items.Clear();
             };
             var closeBtn = new Button { Content = "关闭 / Close", Width = 90 };
             closeBtn.Click += (s, e) => Close();

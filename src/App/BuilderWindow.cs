@@ -592,7 +592,8 @@ namespace Tortebex.Catalog.App
             // A rule with no condition parameter or no constraint parameter yields null, and
             // callers filter nulls out, so half-filled grid rows are silently skipped.
             if (string.IsNullOrWhiteSpace(r.CondParam) || string.IsNullOrWhiteSpace(r.ThenParam)) return null;
-            var ifc = new RuleCond { Param = r.CondParam.Trim(), Op = r.CondOp, Value = ToNumOrStr(r.CondValue.Trim()) };
+            // in and between conditions take a list, like the "in" constraint below.
+            var ifc = new RuleCond { Param = r.CondParam.Trim(), Op = r.CondOp, Value = r.CondOp == "in" || r.CondOp == "between" ? (object)ParseValues(r.CondValue).ToArray() : ToNumOrStr(r.CondValue.Trim()) };
             RuleCond thenC;
             // Only "in" takes a list of values; any other constraint operator takes a single
             // scalar from the whole text.
@@ -844,7 +845,9 @@ namespace Tortebex.Catalog.App
                 _tbStepDir.Text,
                 _attRows.Where(a => !string.IsNullOrWhiteSpace(a.Source)).Select(a => new BuildAttachmentSpec
                 {
-                    kind = a.Kind, lang = a.Lang, source = a.Source,
+                    // A relative source, as a meta file stores it, is taken from the source folder
+                    // as FullCatalogBuilder does; a full path chosen in the file dialog stays.
+                    kind = a.Kind, lang = a.Lang, source = Path.IsPathRooted(a.Source) ? a.Source : Path.Combine(GetSourceDir() ?? "", a.Source.Replace('/', Path.DirectorySeparatorChar)),
                     model = string.IsNullOrWhiteSpace(a.Model) ? null : a.Model.Trim()
                 }).ToList());
 
