@@ -382,7 +382,6 @@ namespace Tortebex.Catalog.App
                 node.IsExpanded = true;
                 _tree.Items.Add(node);
             }
-            _pkgInfo.Text = string.Format("{0} v{1}", _pkg.Catalog.catalogName, _pkg.Catalog.catalogVersion);
             // Series, configurator, current model, its buttons and preview surfaces are reset so
             // nothing from the old package is used or shown with the new catalog.
             _series = null; _cfg = null; _curVariant = null; _curParam = null; _curModelCode = null; _curStepBytes = null;
@@ -396,7 +395,7 @@ namespace Tortebex.Catalog.App
             if (_crossBrand != null) { _crossBrand.SelectedIndex = -1; _crossBrand.Items.Clear(); }
             RefreshCrossRef();
             _status.Text = _lang.T("请选择产品系列", "Select a series");
-            // The tree headers and package label follow the language in force.
+            // ApplyLang sets the package label and the tree headers in the language in force.
             ApplyLang();
         }
 
