@@ -119,7 +119,8 @@ namespace Tortebex.Catalog.Core
                     var json = ser.Serialize(cat);
                     File.WriteAllText(Path.Combine(staging, "catalog.json"), json, new UTF8Encoding(true));
                     // 4 zip → .opc
-                    Directory.CreateDirectory(Path.GetDirectoryName(outPath));
+                    string outDir = Path.GetDirectoryName(outPath);
+                    if (!string.IsNullOrEmpty(outDir)) Directory.CreateDirectory(outDir);
                     // An existing output is deleted because CreateFromDirectory does not overwrite
                     // a file.
                     if (File.Exists(outPath)) File.Delete(outPath);

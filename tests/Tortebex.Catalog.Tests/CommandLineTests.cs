@@ -58,6 +58,18 @@ namespace Tortebex.Catalog.Tests
         }
 
         [Fact]
+        public void Build_writes_a_bare_output_name_into_the_current_folder()
+        {
+            string[] args = Build("code,bore,step_file\nX16,16,a.step\n");
+            string dir = Path.GetDirectoryName(args[3]), cwd = Environment.CurrentDirectory;
+            args[3] = "x.opc";
+            try { Environment.CurrentDirectory = dir; Assert.Equal(0, Main(args)); }
+            finally { Environment.CurrentDirectory = cwd; }
+            Assert.StartsWith("BUILD OK", Log(Path.Combine(dir, "x.opc")).TrimStart('\uFEFF'));
+            Assert.True(File.Exists(Path.Combine(dir, "x.opc")));
+        }
+
+        [Fact]
         public void BuildFull_packs_the_example_catalogue()
         {
             string opc = Path.Combine(Fixture.NewDir(), "cat.opc");
