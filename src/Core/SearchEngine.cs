@@ -83,11 +83,12 @@ namespace Tortebex.Catalog.Core {
                     alts.Any(a => a.Contains(t)) ||
                     text.Contains(t));
                 if (all) {
-                    // Tiers: 1000 for an exact model code, 900 for an exact alt code, 800 when
+                    // Tiers: 1000 for an exact model code, 900 for a token equal to a competitor
+                    // model (alt codes are stored as "brand model"), 800 when
                     // every token is inside the model code, 500 when every token is in alt codes
                     // or text, and 100 for a mix where some token is found only in the model code.
                     if (tokens.Any(t => code == t)) it.Score = 1000;
-                    else if (tokens.Any(t => alts.Any(a => a == t))) it.Score = 900;
+                    else if (tokens.Any(t => alts.Any(a => a.EndsWith(" " + t, StringComparison.Ordinal)))) it.Score = 900;
                     else if (tokens.All(t => code.Contains(t))) it.Score = 800;
                     else if (tokens.All(t => alts.Any(a => a.Contains(t)) || text.Contains(t))) it.Score = 500;
                     else it.Score = 100;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Tortebex.Catalog.Core;
 using Xunit;
@@ -29,6 +30,14 @@ namespace Tortebex.Catalog.Tests
             var csv = new[] { "code,a,step_file", "T2Q,2,t.step", "T2,2,t.step", "T1,1,t.step" };
             using (var pkg = Fixture.Series("{'code':'T','parameters':[{'code':'a','type':'number','values':[1,2]}]}", csv))
                 Assert.Equal(new[] { "T2", "T2Q" }, Codes(new SearchEngine(pkg.Catalog).Query("t2", "zh")));
+            string src = Fixture.ExampleCopy();
+            File.AppendAllText(Path.Combine(src, "crossref.csv"), "ACME,AC-CY32-50,MB32x50-LB,\nACME,AC-CY32-50F,MB32x50-FA,\n");
+            using (var pkg = Fixture.BuildFull(src))
+            {
+                var se = new SearchEngine(pkg.Catalog);
+                Assert.Equal(new[] { "MB32x50-LB", "MB32x50-FA" }, Codes(se.Query("AC-CY32-50", "zh")));
+                Assert.Equal("MB32x50-LB", se.Query("ACME AC-CY32-50", "zh")[0].ModelCode);
+            }
         }
 
         [Fact]
