@@ -72,6 +72,7 @@ namespace Tortebex.Catalog.App
             _seriesGrid.Columns.Add(new DataGridTextColumn { Header = "参数", Binding = new System.Windows.Data.Binding("Params"), Width = 70 });
             _seriesGrid.Columns.Add(new DataGridTextColumn { Header = "规则", Binding = new System.Windows.Data.Binding("Rules"), Width = 60 });
             _seriesGrid.Columns.Add(new DataGridTextColumn { Header = "附件", Binding = new System.Windows.Data.Binding("Atts"), Width = 60 });
+            DockPanel.SetDock(_seriesGrid, Dock.Top);
             dock.Children.Add(_seriesGrid);
 
             _report = new ListBox();

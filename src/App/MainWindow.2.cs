@@ -443,7 +443,7 @@ namespace Tortebex.Catalog.App
             }
             // Every preview surface is reset, so no model from the previous series stays on screen
             // before a selection is made.
-            _viewer.Clear(); _viewer.Visibility = Visibility.Visible; _fallbackPanel.Visibility = Visibility.Collapsed; if (_viewerHint != null) _viewerHint.Visibility = Visibility.Collapsed; _dimImage.Source = null;
+            _viewer.Clear(); _viewer.Visibility = Visibility.Visible; _helixView.Visibility = _webView2.Visibility = _fallbackPanel.Visibility = Visibility.Collapsed; if (_viewerHint != null) _viewerHint.Visibility = Visibility.Collapsed; _dimImage.Source = null;
             LoadManualPages(s);
             BuildGrid();
             RefreshOptions();
@@ -598,6 +598,7 @@ namespace Tortebex.Catalog.App
             if (found == null && proj == null)
             {
                 var missing = _series.parameters.Where(p => !_sel.ContainsKey(p.code)).Select(p => ParamLabel(p)).ToList();
+                _viewerHint.Visibility = Visibility.Collapsed;
                 _modelTitle.Text = _lang.T("请选择完整参数", "Complete the selection");
                 if (missing.Count > 0) _status.Text = _lang.T("已选 " + _sel.Count + "/" + _series.parameters.Count + " 项, 还缺: " + string.Join("、", missing), _sel.Count + "/" + _series.parameters.Count + " selected, missing: " + string.Join(", ", (System.Collections.Generic.IEnumerable<string>)missing));
                 else _status.Text = _lang.T("该组合无对应型号", "No matching model");
@@ -1007,11 +1008,12 @@ namespace Tortebex.Catalog.App
         {
             if (string.IsNullOrEmpty(_genApi) || p == null) return;
             var api = _genApi;
+            var seriesCode = _series.code;
             _btnDownload.IsEnabled = false; _btnDownload.Content = _lang.T("正在生成数模…", "Generating…");
             try
             {
                 var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
-                var payload = ser.Serialize(new { series = _series.code, model = p.ModelCode, @params = p.Params });
+                var payload = ser.Serialize(new { series = seriesCode, model = p.ModelCode, @params = p.Params });
                 string body;
                 using (var wc = new System.Net.WebClient()) { wc.Encoding = System.Text.Encoding.UTF8; wc.Headers[System.Net.HttpRequestHeader.ContentType] = "application/json"; body = await wc.UploadStringTaskAsync(api + "/gen", payload); }
                 var r = ser.Deserialize<Dictionary<string, object>>(body);
@@ -1040,7 +1042,7 @@ namespace Tortebex.Catalog.App
                 var fmt = fmtSel != null && fmtSel.Value != null ? fmtSel.Value.ToString() : "zip";
                 var fmtExt = new System.Collections.Generic.Dictionary<string, string> { { "zip", ".zip" }, { "step", ".stp" }, { "parasolid", ".x_t" }, { "iges", ".igs" }, { "stl", ".stl" } };
                 // fmt is left out for zip, so the service returns its default all-format package.
-                var url = api + "/download?series=" + Uri.EscapeDataString(_series.code) + "&code=" + Uri.EscapeDataString(p.ModelCode) + (fmt != "zip" ? "&fmt=" + Uri.EscapeDataString(fmt) : "");
+                var url = api + "/download?series=" + Uri.EscapeDataString(seriesCode) + "&code=" + Uri.EscapeDataString(p.ModelCode) + (fmt != "zip" ? "&fmt=" + Uri.EscapeDataString(fmt) : "");
                 var dlg = new SaveFileDialog { FileName = p.ModelCode + (fmtExt.ContainsKey(fmt) ? fmtExt[fmt] : ".zip"), Filter = "文件 (*.*)|*.*" };
                 if (dlg.ShowDialog() != true) return;
                 using (var wc = new System.Net.WebClient()) await wc.DownloadFileTaskAsync(url, dlg.FileName);
