@@ -388,8 +388,7 @@ namespace Tortebex.Catalog.App
             _paramPanel.Children.Clear(); _boxes.Clear(); _sel.Clear();
             _ranges.Clear(); _rangeBoxes.Clear(); _rangePanel.Children.Clear(); _gridDt = null; _grid.ItemsSource = null; _grid.Columns.Clear(); _searchGrid.ItemsSource = null;
             _btnDownload.Visibility = _btnAddCart.Visibility = _btnDownloadPdf.Visibility = _btnOpenPdf.Visibility = Visibility.Collapsed; if (_btnGenFmt != null) _btnGenFmt.Visibility = Visibility.Collapsed;
-            _viewer.Clear(); _viewer.Visibility = Visibility.Visible; _helixView.Visibility = _webView2.Visibility = _fallbackPanel.Visibility = Visibility.Collapsed; if (_viewerHint != null) _viewerHint.Visibility = Visibility.Collapsed;
-            _dimImage.Source = null; _manualPanel.Children.Clear(); _modelTitle.Text = "";
+            ResetPreview(); _manualPanel.Children.Clear(); _modelTitle.Text = "";
             // Emptying the brand list makes RefreshCrossRef fill it from the new package; the
             // selection is dropped first so Clear itself raises no SelectionChanged.
             if (_crossBrand != null) { _crossBrand.SelectedIndex = -1; _crossBrand.Items.Clear(); }
@@ -443,10 +442,19 @@ namespace Tortebex.Catalog.App
             }
             // Every preview surface is reset, so no model from the previous series stays on screen
             // before a selection is made.
-            _viewer.Clear(); _viewer.Visibility = Visibility.Visible; _helixView.Visibility = _webView2.Visibility = _fallbackPanel.Visibility = Visibility.Collapsed; if (_viewerHint != null) _viewerHint.Visibility = Visibility.Collapsed; _dimImage.Source = null;
+            ResetPreview();
             LoadManualPages(s);
             BuildGrid();
             RefreshOptions();
+        }
+
+        /// <summary>
+        /// Shows the empty built-in viewer and hides every other preview surface, the non-standard
+        /// banner and the dimension drawing; used on a package load and on a series change.
+        /// </summary>
+        private void ResetPreview()
+        {
+            _viewer.Clear(); _viewer.Visibility = Visibility.Visible; _helixView.Visibility = _webView2.Visibility = _fallbackPanel.Visibility = Visibility.Collapsed; if (_viewerHint != null) _viewerHint.Visibility = Visibility.Collapsed; _dimImage.Source = null;
         }
 
         private void LoadManualPages(Series s)
