@@ -123,14 +123,15 @@ namespace Tortebex.Catalog.Core
                         string srcPath = Path.Combine(sourceDir, a.source.Replace('/', Path.DirectorySeparatorChar));
                         if (!File.Exists(srcPath)) { r.Warnings.Add("附件缺失, 跳过: " + a.source); continue; }
                         string pkgPath;
-                        // Manuals are grouped per series. Other kinds share docs/<kind>/, so files
-                        // with the same name from different series land on the same package path.
+                        // Manuals are grouped per series, and so are other kinds under
+                        // docs/<kind>/<series>/, so files with the same name from different series
+                        // keep their own package paths.
                         if (a.kind == "manual") pkgPath = "manual/" + sName + "/" + Path.GetFileName(a.source);
                         else
                         {
                             // 包内归档目录用展示语义名 dim-drawing
                             string sub2 = (a.kind == "dimDrawing") ? "dim-drawing" : a.kind;
-                            pkgPath = "docs/" + sub2 + "/" + Path.GetFileName(a.source);
+                            pkgPath = "docs/" + sub2 + "/" + sName + "/" + Path.GetFileName(a.source);
                         }
                         ser.attachments.Add(new Attachment { kind = a.kind, lang = a.lang, path = pkgPath, model = a.model });
                         attSrcPairs.Add(new Tuple<string, string>(srcPath, pkgPath));
@@ -164,9 +165,9 @@ namespace Tortebex.Catalog.Core
                             // Fields are split on plain commas, with no quoting, so a comma inside
                             // a value shifts the columns.
                             string[] cols = crLines[i].Split(',');
-                            // At least four fields are required even when the header has no note
-                            // column.
-                            if (cols.Length < 4) { r.Errors.Add("crossref.csv 第 " + (i + 1) + " 行字段不足"); continue; }
+                            // The row must reach the brand, foreign_model and our_model columns;
+                            // the note column is optional.
+                            if (cols.Length <= Math.Max(ib, Math.Max(ifm, iom))) { r.Errors.Add("crossref.csv 第 " + (i + 1) + " 行字段不足"); continue; }
                             string brand = cols[ib].Trim(), fm = cols[ifm].Trim(), om = cols[iom].Trim();
                             if (string.IsNullOrEmpty(brand) || string.IsNullOrEmpty(fm) || string.IsNullOrEmpty(om)) { r.Errors.Add("crossref.csv 第 " + (i + 1) + " 行有空字段"); continue; }
                             // Our model must exactly match a built variant code; this lookup is
@@ -185,9 +186,9 @@ namespace Tortebex.Catalog.Core
                 if (File.Exists(pvPath))
                 {
                     // The file is parsed only to check that it is valid JSON; the original bytes
-                    // are what get packaged.
+                    // are what get packaged. A file that fails to parse stops the build.
                     try { json.DeserializeObject(File.ReadAllText(pvPath, Encoding.UTF8)); attSrcPairs.Add(new Tuple<string, string>(pvPath, "parametric-vectors.json")); }
-                    catch (Exception ex) { r.Errors.Add("parametric-vectors.json 解析失败: " + ex.Message); }
+                    catch (Exception ex) { r.Errors.Add("parametric-vectors.json 解析失败: " + ex.Message); r.Ok = false; return r; }
                 }
 
                 // 组 staging -> zip

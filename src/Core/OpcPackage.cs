@@ -39,8 +39,9 @@ namespace Tortebex.Catalog.Core
                 data = ms.ToArray();
             }
             p._stream = new MemoryStream(data);
-            p._zip = new ZipArchive(p._stream, ZipArchiveMode.Read);
-            p.LoadCatalog();
+            // A corrupt zip or catalogue disposes what was opened before the error is passed on.
+            try { p._zip = new ZipArchive(p._stream, ZipArchiveMode.Read); p.LoadCatalog(); }
+            catch { p.Dispose(); throw; }
             return p;
         }
 
@@ -49,8 +50,11 @@ namespace Tortebex.Catalog.Core
         {
             // A read-mode ZipArchive needs a seekable stream. The caller hands over ownership, and
             // Dispose closes it.
-            OpcPackage p = new OpcPackage { Path = sourceName, _stream = stream, _zip = new ZipArchive(stream, ZipArchiveMode.Read) };
-            p.LoadCatalog();
+            OpcPackage p = new OpcPackage { Path = sourceName, _stream = stream };
+            // A corrupt zip or catalogue disposes the stream and archive before the error is
+            // passed on.
+            try { p._zip = new ZipArchive(stream, ZipArchiveMode.Read); p.LoadCatalog(); }
+            catch { p.Dispose(); throw; }
             return p;
         }
 
@@ -108,7 +112,8 @@ namespace Tortebex.Catalog.Core
         /// 曾误用 '\\' 分隔。归一化两份都查, 避免资产解析失败。</summary>
         ZipArchiveEntry FindEntry(string path)
         {
-            ZipArchiveEntry e = _zip.GetEntry(path);
+            // A null path finds no entry.
+            ZipArchiveEntry e = path == null ? null : _zip.GetEntry(path);
             // The exact path is tried first, then with '/' and '\\' swapped. A path with no
             // separator gets only one lookup.
             if (e == null && path != null && path.Contains('/'))

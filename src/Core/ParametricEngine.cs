@@ -238,9 +238,11 @@ namespace Tortebex.Catalog.Core
                     // A parameter missing from either side adds no cost, so partial selections can
                     // still be scored.
                     if (!sel.TryGetValue(p.code, out want) || !v.@params.TryGetValue(p.code, out got)) continue;
-                    // Range parameters cost their absolute distance. Any enum mismatch costs 1e6,
-                    // so matching enums always outweighs range closeness below that size.
-                    if (p.type == "range") score += Math.Abs(D(want) - D(got));
+                    // Range parameters cost their absolute distance. Any enum mismatch, or a range
+                    // value that is not a number, costs 1e6, so matching enums always outweighs
+                    // range closeness below that size.
+                    double w;
+                    if (p.type == "range" && double.TryParse(S(want), NumberStyles.Float, CultureInfo.InvariantCulture, out w)) score += Math.Abs(w - D(got));
                     else if (!Eq(want, got)) score += 1e6;
                 }
                 // Scores within 1e-9 count as a tie, and the ordinally smaller model code wins, so

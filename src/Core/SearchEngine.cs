@@ -110,8 +110,8 @@ namespace Tortebex.Catalog.Core {
                 foreach (var r in ranges) {
                     var p = it.Series.parameters.FirstOrDefault(x => x.code == r.Key);
                     // An unknown, non-numeric, missing or unparsable value never excludes an item;
-                    // only a parsed number outside a bound does.
-                    if (p == null || p.type != "number") continue;
+                    // only a parsed number or range value outside a bound does.
+                    if (p == null || (p.type != "number" && p.type != "range")) continue;
                     object v;
                     if (!it.Variant.@params.TryGetValue(r.Key, out v)) continue;
                     double num;

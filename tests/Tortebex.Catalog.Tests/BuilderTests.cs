@@ -12,6 +12,7 @@ namespace Tortebex.Catalog.Tests
         [InlineData("csv/KC.csv", "", "CSV 缺失")]
         [InlineData("crossref.csv", "ACME,X1,MB99x25-FA,", "crossref.csv: 我方型号不存在 MB99x25-FA (ACME X1)")]
         [InlineData("series/KC.meta.json", "'min': 10,|'min': 300,", "[KC] 参数 stroke range 域非法 (min/max)")]
+        [InlineData("parametric-vectors.json", "{|{{", "parametric-vectors.json 解析失败")]
         public void BuildFromSourceDir_fails_on_broken_sources(string file, string change, string error)
         {
             string src = Fixture.ExampleCopy();
@@ -24,6 +25,15 @@ namespace Tortebex.Catalog.Tests
             Assert.False(r.Ok);
             Assert.Contains(r.Errors, e => e.Contains(error));
             Assert.False(File.Exists(opc));
+        }
+
+        [Fact]
+        public void BuildFromSourceDir_reads_a_crossref_without_the_note_column()
+        {
+            string src = Fixture.ExampleCopy();
+            File.WriteAllText(Path.Combine(src, "crossref.csv"), "brand,foreign_model,our_model\nACME,AC-CY16-25F,MB16x25-FA\n");
+            using (var pkg = Fixture.BuildFull(src))
+                Assert.Equal("ACME AC-CY16-25F MB16x25-FA ", string.Join(" ", pkg.Catalog.crossRefs.Select(c => c.brand + " " + c.foreignModel + " " + c.ourModel + " " + c.note)));
         }
 
         [Fact]

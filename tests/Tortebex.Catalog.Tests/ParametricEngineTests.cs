@@ -59,6 +59,7 @@ namespace Tortebex.Catalog.Tests
                 var cfg = new Configurator(kc);
                 Assert.Equal("KC32-100L", ParametricEngine.NearestStandard(kc, cfg, Fixture.Sel("bore", 32, "stroke", 85, "mount", "L")).modelCode);
                 Assert.Equal("KC32-050L", ParametricEngine.NearestStandard(kc, cfg, Fixture.Sel("bore", 32, "stroke", 75, "mount", "L")).modelCode);
+                Assert.Equal("KC20-050F", ParametricEngine.NearestStandard(kc, cfg, Fixture.Sel("bore", 20, "stroke", "abc", "mount", "F")).modelCode);
             }
         }
     }

@@ -51,6 +51,8 @@ namespace Tortebex.Catalog.Tests
                     .Select(x => Convert.ToInt32(x.Variant.@params["bore"])).Distinct().OrderBy(b => b);
                 Assert.Equal(new[] { 16, 25 }, bores);
                 Assert.Equal(new[] { "MB16x25-FA", "MB16x50-FA" }, Codes(se.RangeFilter(mb, new Dictionary<string, double?[]> { { "bore", new double?[] { null, 16 } } })));
+                // stroke is a range parameter in the parametric series
+                Assert.Equal(new[] { "KC32-050F", "KC32-050L" }, Codes(se.RangeFilter(se.Query("KC32", "zh"), new Dictionary<string, double?[]> { { "stroke", new double?[] { null, 50 } } })));
             }
         }
     }
