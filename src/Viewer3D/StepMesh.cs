@@ -20,9 +20,9 @@ namespace Tortebex.Catalog.Viewer3D
                 rs.Add(double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture));
             var xs = new System.Collections.Generic.List<double>();
             var zs = new System.Collections.Generic.List<double>();
-            // Only points with a literal Y of 0 match, so any point off the XZ plane is skipped
-            // and shifts the pairing of the later cylinders.
-            foreach (Match m in Regex.Matches(step, @"CARTESIAN_POINT\('',\((-?[\d.]+),0,(-?[\d.]+)\)\);"))
+            // Only points with a Y of zero (0, 0. or 0.0) match, so any point off the XZ plane is
+            // skipped and shifts the pairing of the later cylinders.
+            foreach (Match m in Regex.Matches(step, @"CARTESIAN_POINT\('',\((-?[\d.]+),-?0\.?0*,(-?[\d.]+)\)\);"))
             {
                 xs.Add(double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture));
                 zs.Add(double.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture));
@@ -63,10 +63,11 @@ namespace Tortebex.Catalog.Viewer3D
             for (int i = 0; i < segments; i++)
             {
                 // Vertices 0..segments-1 form the bottom ring and segments..2*segments-1 the top
-                // ring; the modulo closes the last quad back onto vertex 0.
+                // ring; the modulo closes the last quad back onto vertex 0. Counter-clockwise
+                // seen from outside, so the front faces point outward like the normals.
                 int b0 = i, t0 = segments + i, b1 = (i + 1) % segments, t1 = segments + (i + 1) % segments;
-                g.TriangleIndices.Add(b0); g.TriangleIndices.Add(t0); g.TriangleIndices.Add(b1);
-                g.TriangleIndices.Add(b1); g.TriangleIndices.Add(t0); g.TriangleIndices.Add(t1);
+                g.TriangleIndices.Add(b0); g.TriangleIndices.Add(b1); g.TriangleIndices.Add(t0);
+                g.TriangleIndices.Add(b1); g.TriangleIndices.Add(t1); g.TriangleIndices.Add(t0);
             }
             // 顶底盖
             pts.Add(new Point3D(c.X, 0, c.Z1)); // top center (z1)
@@ -92,14 +93,15 @@ namespace Tortebex.Catalog.Viewer3D
         public static void Bounds(System.Collections.Generic.List<Cyl> cyls,
             out double cx, out double cy, out double cz, out double r, out double h)
         {
-            // With an empty list z0 stays at MaxValue and z1 at MinValue, so cz and h come out
-            // meaningless; cx and cy are always left at 0.
-            cx = cy = 0; double z0 = double.MaxValue, z1 = double.MinValue, rr = 0;
+            // With an empty list the bounds stay at their start values, so cx, cz, r and h come out
+            // meaningless; cy is always 0, since every axis lies in the XZ plane. r is half the
+            // width across X, so cylinders off the axis stay in view.
+            cx = cy = 0; double z0 = double.MaxValue, z1 = double.MinValue, x0 = double.MaxValue, x1 = double.MinValue;
             foreach (var c in cyls)
             {
-                z0 = Math.Min(z0, c.Z0); z1 = Math.Max(z1, c.Z1); rr = Math.Max(rr, c.R);
+                z0 = Math.Min(z0, c.Z0); z1 = Math.Max(z1, c.Z1); x0 = Math.Min(x0, c.X - c.R); x1 = Math.Max(x1, c.X + c.R);
             }
-            cz = (z0 + z1) / 2; h = z1 - z0; r = rr;
+            cx = (x0 + x1) / 2; cz = (z0 + z1) / 2; h = z1 - z0; r = (x1 - x0) / 2;
         }
     }
 }

@@ -62,11 +62,15 @@ namespace Tortebex.Catalog.Tests
         public void StepMesh_pairs_radii_with_their_points_in_order()
         {
             var cyls = StepMesh.Parse(File.ReadAllText(Path.Combine(Fixture.ExampleDir, "step", "MB16.step")) +
-                "#20=CYLINDRICAL_SURFACE('',#21,2.5);\n#21=CARTESIAN_POINT('',(4,0,90));\n#22=CARTESIAN_POINT('',(4,0,70));\n");
-            Assert.Equal(new[] { 11.0, 10.0, 11.0, 3.2, 2.5 }, cyls.Select(c => c.R));
-            Assert.Equal(new[] { -8.0, 0, 60, 68, 70 }, cyls.Select(c => c.Z0));
-            Assert.Equal(new[] { 0.0, 60, 68, 100, 90 }, cyls.Select(c => c.Z1));
+                "#20=CYLINDRICAL_SURFACE('',#21,2.5);\n#21=CARTESIAN_POINT('',(4,0,90));\n#22=CARTESIAN_POINT('',(4,0,70));\n" +
+                "#23=CYLINDRICAL_SURFACE('',#24,5.);\n#24=CARTESIAN_POINT('',(30.,0.,0.));\n#25=CARTESIAN_POINT('',(30.,0.,10.));\n");
+            Assert.Equal(new[] { 11.0, 10.0, 11.0, 3.2, 2.5, 5 }, cyls.Select(c => c.R));
+            Assert.Equal(new[] { -8.0, 0, 60, 68, 70, 0 }, cyls.Select(c => c.Z0));
+            Assert.Equal(new[] { 0.0, 60, 68, 100, 90, 10 }, cyls.Select(c => c.Z1));
             Assert.Equal(4.0, cyls[4].X);
+            double cx, cy, cz, r, h;
+            StepMesh.Bounds(cyls, out cx, out cy, out cz, out r, out h);
+            Assert.Equal(new[] { 12.0, 0, 46, 23, 108 }, new[] { cx, cy, cz, r, h });
         }
     }
 }
