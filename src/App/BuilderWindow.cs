@@ -680,7 +680,7 @@ namespace Tortebex.Catalog.App
             string target = (Directory.Exists(src) && !string.IsNullOrEmpty(code))
                 ? Path.Combine(src, "series", code + ".meta.json") : null;
             // 若编码未变/目标无效, 优先保存回原加载的配置, 避免“空/错目标”
-            if (target == null || (!System.IO.File.Exists(target) && !string.IsNullOrEmpty(_loadedMetaPath)))
+            if (target == null || (!System.IO.File.Exists(target) && !string.IsNullOrEmpty(_loadedMetaPath) && string.Equals(code, _loadedSeriesCode, StringComparison.OrdinalIgnoreCase)))
                 if (!string.IsNullOrEmpty(_loadedMetaPath)) target = _loadedMetaPath;
             // A dialog is shown only when the chosen target file does not exist, so new series
             // need an explicit location.
@@ -709,8 +709,9 @@ namespace Tortebex.Catalog.App
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.WriteAllText(target, ser.Serialize(meta), System.Text.Encoding.UTF8);
-                // Later saves default to this path, so repeated saves go to the same file.
-                _loadedMetaPath = target;
+                // Later saves of this series default to this path, so repeated saves go to the
+                // same file.
+                _loadedMetaPath = target; _loadedSeriesCode = code;
                 // The rebuild hint appears only when the path contains a "series" folder segment.
                 MessageBox.Show("配置已保存: " + target + (target.IndexOf("series" + System.IO.Path.DirectorySeparatorChar) >= 0 ? "\n(点【重建全量目录】后生效)" : ""), Title);
             }
@@ -737,6 +738,8 @@ namespace Tortebex.Catalog.App
             catch (Exception ex) { MessageBox.Show("加载失败: " + ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error); }
         }
         private string _loadedMetaPath;
+        // The series code of the loaded or last saved config, so a changed code is not saved over it.
+        private string _loadedSeriesCode;
 
         /// <summary>把已有的 series meta.json 载入 Builder 编辑.</summary>
         private void LoadMetaFile(string metaPath)
@@ -745,7 +748,7 @@ namespace Tortebex.Catalog.App
             var meta = ser.Deserialize<SeriesMeta>(File.ReadAllText(metaPath, Encoding.UTF8));
             // An invalid file leaves the UI and _loadedMetaPath unchanged.
             if (meta == null || meta.series == null) { MessageBox.Show("配置格式无效", Title); return; }
-            _loadedMetaPath = metaPath;
+            _loadedMetaPath = metaPath; _loadedSeriesCode = meta.series.code;
             // 系列基本信息
             _tbSeriesCode.Text = meta.series.code ?? "";
             _tbSeriesZh.Text = meta.series.nameZh ?? "";

@@ -461,7 +461,7 @@ namespace Tortebex.Catalog.App
         {
             _manualPanel.Children.Clear();
             // Manual pages are shown in package order, numbered from 1 for each page, e.g. "2/5".
-            var pages = s.attachments.Where(x => x.kind == "manual").ToList();
+            var pages = (s.attachments ?? new List<Attachment>()).Where(x => x.kind == "manual").ToList();
             for (int i = 0; i < pages.Count; i++)
             {
                 try
@@ -629,7 +629,7 @@ namespace Tortebex.Catalog.App
             try { TryLegacyRender(found); } catch (Exception ex) { _status.Text = _lang.T("3D 加载失败: ", "3D load failed: ") + ex.Message; }
             // The drawing made for this exact model is preferred; if there is none, the first
             // dimension drawing of the series is used.
-            var dim = _series.attachments.FirstOrDefault(a => a.kind == "dimDrawing" && a.model == found.modelCode) ?? _series.attachments.FirstOrDefault(a => a.kind == "dimDrawing");
+            var dim = (_series.attachments ?? new List<Attachment>()).FirstOrDefault(a => a.kind == "dimDrawing" && a.model == found.modelCode) ?? (_series.attachments ?? new List<Attachment>()).FirstOrDefault(a => a.kind == "dimDrawing");
             if (dim != null) { try { _dimImage.Source = BitmapFromBytes(_pkg.ReadAsset(dim.path)); } catch { _dimImage.Source = null; } }
         }
 

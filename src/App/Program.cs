@@ -225,7 +225,9 @@ namespace Tortebex.Catalog.App
                 try
                 {
                     if (!Directory.Exists(d)) continue;
-                    string[] f = Directory.GetFiles(d, "*.opc");
+                    // catalog.opc beside the exe is left to TryOpenEmbedded, which falls back to
+                    // the embedded package when that file is corrupt.
+                    string[] f = Directory.GetFiles(d, "*.opc").Where(x => !string.Equals(Path.GetFullPath(x), Path.Combine(Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory), "catalog.opc"), StringComparison.OrdinalIgnoreCase)).ToArray();
                     // Returns the first file listed in the first folder that has one. The order
                     // within a folder is not defined.
                     if (f.Length > 0) return f[0];
