@@ -629,7 +629,8 @@ namespace Tortebex.Catalog.App
             try { TryLegacyRender(found); } catch (Exception ex) { _status.Text = _lang.T("3D 加载失败: ", "3D load failed: ") + ex.Message; }
             // The drawing made for this exact model is preferred; if there is none, the first
             // dimension drawing of the series is used.
-            var dim = (_series.attachments ?? new List<Attachment>()).FirstOrDefault(a => a.kind == "dimDrawing" && a.model == found.modelCode) ?? (_series.attachments ?? new List<Attachment>()).FirstOrDefault(a => a.kind == "dimDrawing");
+            var atts = _series.attachments ?? new List<Attachment>();
+            var dim = atts.FirstOrDefault(a => a.kind == "dimDrawing" && a.model == found.modelCode) ?? atts.FirstOrDefault(a => a.kind == "dimDrawing");
             if (dim != null) { try { _dimImage.Source = BitmapFromBytes(_pkg.ReadAsset(dim.path)); } catch { _dimImage.Source = null; } }
         }
 

@@ -96,7 +96,7 @@ namespace Tortebex.Catalog.Viewer3D
             // With an empty list the bounds stay at their start values, so cx, cz, r and h come out
             // meaningless; cy is always 0, since every axis lies in the XZ plane. r is half the
             // width across X, so cylinders off the axis stay in view.
-            cx = cy = 0; double z0 = double.MaxValue, z1 = double.MinValue, x0 = double.MaxValue, x1 = double.MinValue;
+            cy = 0; double z0 = double.MaxValue, z1 = double.MinValue, x0 = double.MaxValue, x1 = double.MinValue;
             foreach (var c in cyls)
             {
                 z0 = Math.Min(z0, c.Z0); z1 = Math.Max(z1, c.Z1); x0 = Math.Min(x0, c.X - c.R); x1 = Math.Max(x1, c.X + c.R);
