@@ -68,7 +68,7 @@ namespace Tortebex.Catalog.App
         private string _curStepName;             // 当前正在看的数模文件名
         private byte[] _curStepBytes;            // 当前正在看的数模字节
         private HelixToolkit.Wpf.HelixViewport3D _helixView;
-        private Microsoft.Web.WebView2.Wpf.WebView2 _webView2; // 内嵌浏览器(方案B)
+        private Microsoft.Web.WebView2.Wpf.WebView2 _webView2; // 内嵌浏览器
         private bool _webView2Ready;             // WebView2 运行时是否可用
         private string _genApi = ""; // 可选在线生成API地址(无则""=禁用生成功能，保持离线)
 
@@ -700,7 +700,7 @@ namespace Tortebex.Catalog.App
                 }
             }
             catch { /* 解析器失败, 继续降级 */ }
-            // 其次: 内嵌浏览器(方案B) —— 在窗口内显示真实 CAD 数模
+            // 其次: 内嵌浏览器 —— 在窗口内显示真实 CAD 数模
             if (TryWebView2(v)) return;
             // 次优: 加载sidecar STL/OBJ网格(如Helix可用则在窗口内显示, 否则降级)
             var mesh = FindMeshSidecar(v.step);
@@ -715,7 +715,7 @@ namespace Tortebex.Catalog.App
         }
 
         // ---------- 本地3D预览服务(把真实数模STEP喂给浏览器里的in-browser CAD渲染器, 完全离线) ----------
-        /// <summary>优先: 把数模加载进内嵌浏览器(方案B), 在窗口内显示真实 CAD 数模。</summary>
+        /// <summary>优先: 把数模加载进内嵌浏览器, 在窗口内显示真实 CAD 数模。</summary>
         private bool TryWebView2(Variant v)
         {
             if (!_webView2Ready) return false;
@@ -736,7 +736,7 @@ namespace Tortebex.Catalog.App
             catch { return false; }
         }
 
-        /// <summary>降级面板 + 打开外部浏览器预览(方案A)。</summary>
+        /// <summary>降级面板 + 打开外部浏览器预览。</summary>
         private void FallbackToBrowser(Variant v)
         {
             _helixView.Visibility = Visibility.Collapsed; _webView2.Visibility = Visibility.Collapsed; _viewer.Visibility = Visibility.Collapsed;

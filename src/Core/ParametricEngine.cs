@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 
-/// v0.32 参数化系列:编码生成与规则引擎。
+/// 参数化系列:编码生成与规则引擎。
 /// 编码由 Series.modelCodeTemplate 确定性渲染。
 
 namespace Tortebex.Catalog.Core
@@ -47,7 +47,7 @@ namespace Tortebex.Catalog.Core
         public string stepNameTemplate { get; set; }
     }
 
-    /// <summary>系列附件规格(每个都可选;构建侧登记,规范:docs/catalog-spec.md §5.2/§5.3)。</summary>
+    /// <summary>系列附件规格(每个都可选;构建侧登记)。</summary>
     public class Attachment
     {
         public string kind { get; set; }   // spec | dimDrawing | manual | datasheet
