@@ -408,13 +408,13 @@ namespace Tortebex.Catalog.App
                 {
                     // The new package is opened separately for checking, so the main window keeps
                     // its current package unless the user chooses to load the new one.
-                    using (var pv = Catalog.Core.OpcPackage.Open(dst))
+                    using (var pv = OpcPackage.Open(dst))
                     {
                         // This assumes every series in the built package has a non-null variants
                         // list; an exception here is reported as a check failure.
                         int sc = pv.Catalog.series.Count, vc = pv.Catalog.series.Sum(s2 => s2.variants.Count);
                         sb.AppendLine("系列数: " + sc + " | 变体数: " + vc);
-                        var issues = Catalog.Core.PackageValidator.Validate(pv);
+                        var issues = PackageValidator.Validate(pv);
                         int ie = issues.Count(i => i.Severity == "ERROR"), iw = issues.Count(i => i.Severity == "WARNING");
                         sb.AppendLine("校验: " + ie + " 错误, " + iw + " 警告");
                     }
@@ -578,7 +578,7 @@ namespace Tortebex.Catalog.App
             double d;
             // Invariant culture makes "12.5" parse the same on every machine; anything that does
             // not parse as a double is kept as the raw string.
-            return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? (object)d : (object)s;
+            return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? (object)d : s;
         }
         private List<object> ParseValues(string s)
         {

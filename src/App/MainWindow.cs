@@ -555,7 +555,7 @@ namespace Tortebex.Catalog.App
                 // The box is repopulated first and then reselected by value, since the old
                 // ComboItem objects are gone after ItemsSource is replaced; EqStr matching lets a
                 // double typed in by the user meet a list value of another numeric type.
-                if (_sel.ContainsKey(p.code)) cb.SelectedItem = ((System.Collections.IEnumerable)cb.Items).OfType<ComboItem>().FirstOrDefault(x => EqStr(x.Value, _sel[p.code]));
+                if (_sel.ContainsKey(p.code)) cb.SelectedItem = cb.Items.OfType<ComboItem>().FirstOrDefault(x => EqStr(x.Value, _sel[p.code]));
             }
             TryUpdateSelection();
             } finally { _refreshing = false; }
@@ -573,7 +573,7 @@ namespace Tortebex.Catalog.App
 
         private void TryUpdateSelection()
         {
-            var found = _cfg == null ? (Variant)null : _cfg.Resolve(_sel);
+            var found = _cfg == null ? null : _cfg.Resolve(_sel);
             ParamResult proj = null;
             // A parametric result is built only when no listed variant matched and every parameter
             // has a value, e.g. 4 of 4 chosen; with 3 of 4 chosen it stays null and the "missing"
@@ -608,7 +608,7 @@ namespace Tortebex.Catalog.App
                 var missing = _series.parameters.Where(p => !_sel.ContainsKey(p.code)).Select(p => ParamLabel(p)).ToList();
                 _viewerHint.Visibility = Visibility.Collapsed;
                 _modelTitle.Text = _lang.T("请选择完整参数", "Complete the selection");
-                if (missing.Count > 0) _status.Text = _lang.T("已选 " + _sel.Count + "/" + _series.parameters.Count + " 项, 还缺: " + string.Join("、", missing), _sel.Count + "/" + _series.parameters.Count + " selected, missing: " + string.Join(", ", (System.Collections.Generic.IEnumerable<string>)missing));
+                if (missing.Count > 0) _status.Text = _lang.T("已选 " + _sel.Count + "/" + _series.parameters.Count + " 项, 还缺: " + string.Join("、", missing), _sel.Count + "/" + _series.parameters.Count + " selected, missing: " + string.Join(", ", missing));
                 else _status.Text = _lang.T("该组合无对应型号", "No matching model");
                 return;
             }
@@ -904,7 +904,7 @@ namespace Tortebex.Catalog.App
             foreach (var p in _series.parameters)
             {
                 object o; if (!par.TryGetValue(p.code, out o)) continue;
-                var raw = (Convert.ToString(o, System.Globalization.CultureInfo.InvariantCulture)) ?? "";
+                var raw = Convert.ToString(o, System.Globalization.CultureInfo.InvariantCulture) ?? "";
                 var label = (p.display != null && p.display.ContainsKey(raw)) ? p.display[raw] : raw;
                 // Labels use the Chinese parameter name whatever the UI language; an empty value
                 // is written as a placeholder.
@@ -1049,7 +1049,7 @@ namespace Tortebex.Catalog.App
                 }
                 var fmtSel = _btnGenFmt != null ? _btnGenFmt.SelectedItem as ComboItem : null;
                 var fmt = fmtSel != null && fmtSel.Value != null ? fmtSel.Value.ToString() : "zip";
-                var fmtExt = new System.Collections.Generic.Dictionary<string, string> { { "zip", ".zip" }, { "step", ".stp" }, { "parasolid", ".x_t" }, { "iges", ".igs" }, { "stl", ".stl" } };
+                var fmtExt = new Dictionary<string, string> { { "zip", ".zip" }, { "step", ".stp" }, { "parasolid", ".x_t" }, { "iges", ".igs" }, { "stl", ".stl" } };
                 // fmt is left out for zip, so the service returns its default all-format package.
                 var url = api + "/download?series=" + Uri.EscapeDataString(seriesCode) + "&code=" + Uri.EscapeDataString(p.ModelCode) + (fmt != "zip" ? "&fmt=" + Uri.EscapeDataString(fmt) : "");
                 var dlg = new SaveFileDialog { FileName = p.ModelCode + (fmtExt.ContainsKey(fmt) ? fmtExt[fmt] : ".zip"), Filter = "文件 (*.*)|*.*" };

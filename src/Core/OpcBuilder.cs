@@ -46,7 +46,7 @@ namespace Tortebex.Catalog.Core
                 // every non-blank cell parses; blanks are dropped from numeric values but kept in
                 // enum values.
                 bool num = vals.Any(v => v.Length > 0) && vals.Where(v => v.Length > 0).All(v => { double d; return double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out d); });
-                var valObjs = num ? vals.Where(v => v.Length > 0).Select(v => (object)double.Parse(v, CultureInfo.InvariantCulture)).OrderBy(d => d).Cast<object>().ToList()
+                var valObjs = num ? vals.Where(v => v.Length > 0).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).OrderBy(d => d).Cast<object>().ToList()
                                    : vals.Cast<object>().ToList();
                 defs.Add(new ParameterDef
                 {
@@ -76,7 +76,7 @@ namespace Tortebex.Catalog.Core
                 }
                 var cat = new Catalog
                 {
-                    schemaVersion = "1.0", catalogName = catalogName, catalogNameEn = catalogName,
+                    schemaVersion = OpcPackage.SupportedSchemaVersion, catalogName = catalogName, catalogNameEn = catalogName,
                     catalogVersion = catalogVersion, defaultLang = "zh",
                     langs = new List<string> { "zh", "en" },
                     categories = new List<Category> { new Category { code = catCode, nameZh = catNameZh, nameEn = catNameEn, series = new List<string> { series.code } } },
