@@ -59,7 +59,7 @@ namespace Tortebex.Catalog.App
         private Variant _curVariant;
         private ParamResult _curParam;
         private Border _viewerHint;             // 3D预览区顶部常驻提示
-        private ComboBox _btnGenFmt;             // 非标模型下载格式选择
+        private ComboBox _genFmtBox;             // 非标模型下载格式选择
         private List<CartItem> _cart = new List<CartItem>(); // 用户选型清单
         private CartWindow _cartWin;
         private StackPanel _fallbackPanel;        // 无法内嵌3D时的降级提示面板
@@ -154,7 +154,7 @@ namespace Tortebex.Catalog.App
                 else
                     DownloadStep();
             };
-            _btnGenFmt = new ComboBox { Width = 108, Margin = new Thickness(0, 0, 8, 0), Visibility = Visibility.Collapsed, ItemsSource = new[] { new ComboItem("zip", "全格式 zip"), new ComboItem("step", "STEP"), new ComboItem("parasolid", "Parasolid"), new ComboItem("iges", "IGES"), new ComboItem("stl", "STL") }, SelectedIndex = 0 };
+            _genFmtBox = new ComboBox { Width = 108, Margin = new Thickness(0, 0, 8, 0), Visibility = Visibility.Collapsed, ItemsSource = new[] { new ComboItem("zip", "全格式 zip"), new ComboItem("step", "STEP"), new ComboItem("parasolid", "Parasolid"), new ComboItem("iges", "IGES"), new ComboItem("stl", "STL") }, SelectedIndex = 0 };
             _btnDownloadPdf = new Button { Padding = new Thickness(14, 6, 14, 6), FontSize = 13, Visibility = Visibility.Collapsed, Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(233, 236, 239)), Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(51, 51, 51)), BorderBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(204, 204, 204)), BorderThickness = new Thickness(1), Cursor = Cursors.Hand };
             _btnDownloadPdf.Click += (s, e) => DownloadDatasheet();
             _btnOpenPdf = new Button { Padding = _btnDownloadPdf.Padding, FontSize = 13, Margin = new Thickness(8, 0, 0, 0), Visibility = Visibility.Collapsed, Background = _btnDownloadPdf.Background, Foreground = _btnDownloadPdf.Foreground, BorderBrush = _btnDownloadPdf.BorderBrush, BorderThickness = new Thickness(1), Cursor = Cursors.Hand };
@@ -164,7 +164,7 @@ namespace Tortebex.Catalog.App
             // no variant matched.
             _btnAddCart.Click += (s, e) => { if (_curVariant != null) AddToCart(_curVariant); else if (_curParam != null) AddToCart(_curParam); };
             btnRow.Children.Add(_btnDownload);
-            btnRow.Children.Add(_btnGenFmt);
+            btnRow.Children.Add(_genFmtBox);
             btnRow.Children.Add(_btnDownloadPdf);
             btnRow.Children.Add(_btnOpenPdf);
             btnRow.Children.Add(_btnAddCart);
@@ -387,7 +387,7 @@ namespace Tortebex.Catalog.App
             _series = null; _cfg = null; _curVariant = null; _curParam = null; _curModelCode = null; _curStepBytes = null;
             _paramPanel.Children.Clear(); _boxes.Clear(); _sel.Clear();
             _ranges.Clear(); _rangeBoxes.Clear(); _rangePanel.Children.Clear(); _gridDt = null; _grid.ItemsSource = null; _grid.Columns.Clear(); _searchGrid.ItemsSource = null;
-            _btnDownload.Visibility = _btnAddCart.Visibility = _btnDownloadPdf.Visibility = _btnOpenPdf.Visibility = Visibility.Collapsed; if (_btnGenFmt != null) _btnGenFmt.Visibility = Visibility.Collapsed;
+            _btnDownload.Visibility = _btnAddCart.Visibility = _btnDownloadPdf.Visibility = _btnOpenPdf.Visibility = Visibility.Collapsed; if (_genFmtBox != null) _genFmtBox.Visibility = Visibility.Collapsed;
             ResetPreview(); _manualPanel.Children.Clear(); _modelTitle.Text = "";
             // Emptying the brand list makes RefreshCrossRef fill it from the new package; the
             // selection is dropped first so Clear itself raises no SelectionChanged.
@@ -592,15 +592,15 @@ namespace Tortebex.Catalog.App
             if (found != null)
             {
                 _btnDownload.Visibility = Visibility.Visible; _btnDownload.IsEnabled = true; _btnDownload.ToolTip = null; _btnDownload.Content = _lang.T("下载 STEP", "Download STEP");
-                if (_btnGenFmt != null) _btnGenFmt.Visibility = Visibility.Collapsed;
+                if (_genFmtBox != null) _genFmtBox.Visibility = Visibility.Collapsed;
             }
             else if (proj != null)
             {
                 _btnDownload.Visibility = Visibility.Visible;
-                if (!string.IsNullOrEmpty(_genApi)) { _btnDownload.IsEnabled = true; _btnDownload.ToolTip = null; _btnDownload.Content = _lang.T("在线生成数模", "Generate 3D model online"); if (_btnGenFmt != null) _btnGenFmt.Visibility = Visibility.Visible; }
-                else { _btnDownload.IsEnabled = false; _btnDownload.ToolTip = _lang.T("非标档位暂不支持数模下载，请联系销售或选择标准档位", "STEP download unavailable for non-standard config. Contact sales or choose a standard config."); _btnDownload.Content = _lang.T("下载 STEP", "Download STEP"); if (_btnGenFmt != null) _btnGenFmt.Visibility = Visibility.Collapsed; }
+                if (!string.IsNullOrEmpty(_genApi)) { _btnDownload.IsEnabled = true; _btnDownload.ToolTip = null; _btnDownload.Content = _lang.T("在线生成数模", "Generate 3D model online"); if (_genFmtBox != null) _genFmtBox.Visibility = Visibility.Visible; }
+                else { _btnDownload.IsEnabled = false; _btnDownload.ToolTip = _lang.T("非标档位暂不支持数模下载，请联系销售或选择标准档位", "STEP download unavailable for non-standard config. Contact sales or choose a standard config."); _btnDownload.Content = _lang.T("下载 STEP", "Download STEP"); if (_genFmtBox != null) _genFmtBox.Visibility = Visibility.Collapsed; }
             }
-            else { _btnDownload.Visibility = Visibility.Collapsed; if (_btnGenFmt != null) _btnGenFmt.Visibility = Visibility.Collapsed; }
+            else { _btnDownload.Visibility = Visibility.Collapsed; if (_genFmtBox != null) _genFmtBox.Visibility = Visibility.Collapsed; }
             _btnAddCart.Visibility = (found != null || proj != null) ? Visibility.Visible : Visibility.Collapsed;
             RefreshCrossRef();
             if (found == null && proj == null)
@@ -1036,18 +1036,18 @@ namespace Tortebex.Catalog.App
                     for (int i = 0; i < 150 && !done; i++)
                     {
                         await Task.Delay(3000);
-                        string sb;
-                        using (var wc = new System.Net.WebClient()) { wc.Encoding = System.Text.Encoding.UTF8; sb = await wc.DownloadStringTaskAsync(api + "/status?job=" + Uri.EscapeDataString(jobId)); }
-                        var st2 = ser.Deserialize<Dictionary<string, object>>(sb);
-                        var state2 = Convert.ToString(st2.ContainsKey("state") ? st2["state"] : "");
-                        if (state2 == "queued") _btnDownload.Content = _lang.T("生成队列繁忙，请稍候…", "Queued…");
-                        else if (state2 == "running") _btnDownload.Content = _lang.T("正在生成数模…", "Generating…");
-                        else if (state2 == "done" && Convert.ToBoolean(st2.ContainsKey("ok") && st2["ok"] != null ? st2["ok"] : false)) { done = true; break; }
+                        string statusJson;
+                        using (var wc = new System.Net.WebClient()) { wc.Encoding = System.Text.Encoding.UTF8; statusJson = await wc.DownloadStringTaskAsync(api + "/status?job=" + Uri.EscapeDataString(jobId)); }
+                        var st = ser.Deserialize<Dictionary<string, object>>(statusJson);
+                        var state = Convert.ToString(st.ContainsKey("state") ? st["state"] : "");
+                        if (state == "queued") _btnDownload.Content = _lang.T("生成队列繁忙，请稍候…", "Queued…");
+                        else if (state == "running") _btnDownload.Content = _lang.T("正在生成数模…", "Generating…");
+                        else if (state == "done" && Convert.ToBoolean(st.ContainsKey("ok") && st["ok"] != null ? st["ok"] : false)) { done = true; break; }
                         else { _status.Text = _lang.T("生成失败，请重试或联系销售", "Generation failed — retry or contact sales"); return; }
                     }
                     if (!done) { _status.Text = _lang.T("生成超时，请重试", "Generation timed out — retry"); return; }
                 }
-                var fmtSel = _btnGenFmt != null ? _btnGenFmt.SelectedItem as ComboItem : null;
+                var fmtSel = _genFmtBox != null ? _genFmtBox.SelectedItem as ComboItem : null;
                 var fmt = fmtSel != null && fmtSel.Value != null ? fmtSel.Value.ToString() : "zip";
                 var fmtExt = new Dictionary<string, string> { { "zip", ".zip" }, { "step", ".stp" }, { "parasolid", ".x_t" }, { "iges", ".igs" }, { "stl", ".stl" } };
                 // fmt is left out for zip, so the service returns its default all-format package.
@@ -1080,9 +1080,9 @@ namespace Tortebex.Catalog.App
             for (int i = 0; i < 200 && !done; i++)
             {
                 await Task.Delay(3000);
-                string sb;
-                using (var wc = new System.Net.WebClient()) { wc.Encoding = System.Text.Encoding.UTF8; sb = await wc.DownloadStringTaskAsync(api + "/status?job=" + Uri.EscapeDataString(jobId)); }
-                var st = ser.Deserialize<Dictionary<string, object>>(sb);
+                string statusJson;
+                using (var wc = new System.Net.WebClient()) { wc.Encoding = System.Text.Encoding.UTF8; statusJson = await wc.DownloadStringTaskAsync(api + "/status?job=" + Uri.EscapeDataString(jobId)); }
+                var st = ser.Deserialize<Dictionary<string, object>>(statusJson);
                 var state = Convert.ToString(st.ContainsKey("state") ? st["state"] : "");
                 if (state == "done") { done = true; break; }
                 // A failed state is raised as an exception, so DownloadCartZip stops before it

@@ -22,11 +22,11 @@ namespace Tortebex.Catalog.App
                 return;
             }
 
-            // CLI 构建: --build <源目录> <参数2> <输出.opc> [--series S1] [--meta meta.json]
+            // CLI 构建: --build <参数表.csv> <STEP目录> <输出.opc> [--series S1] [--meta meta.json]
             if (args.Length >= 4 && args[0] == "--build")
             {
-                string src = args[1];
-                string aux = args[2];
+                string csvPath = args[1];
+                string stepDir = args[2];
                 string dst = args[3];
                 string seriesCode = "S1";
                 string metaPath = null;
@@ -38,32 +38,32 @@ namespace Tortebex.Catalog.App
                     if (args[i] == "--meta") metaPath = args[i + 1];
                 }
                 var atts = new System.Collections.Generic.List<BuildAttachmentSpec>();
-                Series ser;
+                Series series;
                 if (metaPath != null)
                 {
-                    var ser0 = new JavaScriptSerializer();
-                    var meta = ser0.Deserialize<SeriesMeta>(File.ReadAllText(metaPath, System.Text.Encoding.UTF8));
-                    ser = meta.series ?? new Series();
-                    // Parameters are detected from the source directory only when the meta file
+                    var ser = new JavaScriptSerializer();
+                    var meta = ser.Deserialize<SeriesMeta>(File.ReadAllText(metaPath, System.Text.Encoding.UTF8));
+                    series = meta.series ?? new Series();
+                    // Parameters are detected from the CSV only when the meta file
                     // gives none.
-                    if (ser.parameters == null || ser.parameters.Count == 0)
-                        ser.parameters = OpcBuilder.AutoDetectParameters(src);
+                    if (series.parameters == null || series.parameters.Count == 0)
+                        series.parameters = OpcBuilder.AutoDetectParameters(csvPath);
                     atts = meta.attachments ?? new System.Collections.Generic.List<BuildAttachmentSpec>();
                 }
                 else
                 {
-                    ser = new Series { parameters = OpcBuilder.AutoDetectParameters(src) };
+                    series = new Series { parameters = OpcBuilder.AutoDetectParameters(csvPath) };
                 }
                 // An empty code or name falls back to the --series value, "S1" by default.
-                ser.code = string.IsNullOrEmpty(ser.code) ? seriesCode : ser.code;
-                ser.nameZh = string.IsNullOrEmpty(ser.nameZh) ? seriesCode : ser.nameZh;
-                ser.nameEn = string.IsNullOrEmpty(ser.nameEn) ? seriesCode : ser.nameEn;
-                ser.naming = ser.naming ?? new Naming { stepNameTemplate = "{model}.step" };
-                ser.attachments = ser.attachments ?? new System.Collections.Generic.List<Attachment>();
+                series.code = string.IsNullOrEmpty(series.code) ? seriesCode : series.code;
+                series.nameZh = string.IsNullOrEmpty(series.nameZh) ? seriesCode : series.nameZh;
+                series.nameEn = string.IsNullOrEmpty(series.nameEn) ? seriesCode : series.nameEn;
+                series.naming = series.naming ?? new Naming { stepNameTemplate = "{model}.step" };
+                series.attachments = series.attachments ?? new System.Collections.Generic.List<Attachment>();
                 // Variants are always reset, so the build alone fills them and any variants in the
                 // meta file are dropped.
-                ser.variants = new System.Collections.Generic.List<Variant>();
-                var br = OpcBuilder.Build(dst, "欧霓博气动目录", "0.1", "ACT", "产品", "Products", ser, src, aux, atts);
+                series.variants = new System.Collections.Generic.List<Variant>();
+                var br = OpcBuilder.Build(dst, "欧霓博气动目录", "0.1", "ACT", "产品", "Products", series, csvPath, stepDir, atts);
                 var log = new System.Text.StringBuilder();
                 log.AppendLine(br.Ok ? "BUILD OK: " + dst : "BUILD FAILED");
                 foreach (var e in br.Errors) log.AppendLine("  [错误] " + e);
@@ -199,10 +199,10 @@ namespace Tortebex.Catalog.App
         /// </summary>
         static OpcPackage TryOpenEmbedded()
         {
-            string extern_ = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "catalog.opc");
-            if (File.Exists(extern_))
+            string externalPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "catalog.opc");
+            if (File.Exists(externalPath))
             {
-                try { return OpcPackage.Open(extern_); } catch { }
+                try { return OpcPackage.Open(externalPath); } catch { }
             }
             try
             {
