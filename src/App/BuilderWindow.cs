@@ -255,8 +255,8 @@ namespace Tortebex.Catalog.App
                 _tbVer.Text = cat.catalogVersion ?? "";
                 // The category shown is the first one whose series list contains this code, and
                 // the field is blank when none does.
-                var cat1 = cat.categories.FirstOrDefault(c => c.series != null && c.series.Contains(series.code));
-                _tbCatName.Text = cat1 != null ? (cat1.nameZh ?? "") : "";
+                var category = cat.categories.FirstOrDefault(c => c.series != null && c.series.Contains(series.code));
+                _tbCatName.Text = category != null ? (category.nameZh ?? "") : "";
                 _tbCsv.Text = csvPath;
                 _tbStepDir.Text = Path.Combine(work, "step");
                 PreviewCsv(csvPath);
@@ -834,8 +834,8 @@ namespace Tortebex.Catalog.App
             // they are filtered out of the series.
             if (_paramRows.Count == 0) { MessageBox.Show("请先在 Step1 导入参数表", Title); return; }
 
-            // The category name is passed twice, presumably as its names in two languages; the
-            // catalog title and category code are fixed values.
+            // The category name is passed as both its Chinese and its English name; the catalog
+            // title and category code are fixed values.
             var result = OpcBuilder.Build(
                 _tbOut.Text.Trim(),
                 "蓝峰气动目录",

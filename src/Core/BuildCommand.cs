@@ -38,8 +38,8 @@ namespace Tortebex.Catalog.Core
                 List<string> seriesList = new List<string>();
                 // Series names are de-duplicated in first-seen order, so a series listed under
                 // several categories is built once.
-                foreach (Category cgList in cat.categories)
-                    foreach (string s in cgList.series ?? new List<string>())
+                foreach (Category category in cat.categories)
+                    foreach (string s in category.series ?? new List<string>())
                         if (!seriesList.Contains(s)) seriesList.Add(s);
 
                 List<Series> fullSeries = new List<Series>();
@@ -130,8 +130,8 @@ namespace Tortebex.Catalog.Core
                         else
                         {
                             // 包内归档目录用展示语义名 dim-drawing
-                            string sub2 = (a.kind == "dimDrawing") ? "dim-drawing" : a.kind;
-                            pkgPath = "docs/" + sub2 + "/" + sName + "/" + Path.GetFileName(a.source);
+                            string kindDir = (a.kind == "dimDrawing") ? "dim-drawing" : a.kind;
+                            pkgPath = "docs/" + kindDir + "/" + sName + "/" + Path.GetFileName(a.source);
                         }
                         ser.attachments.Add(new Attachment { kind = a.kind, lang = a.lang, path = pkgPath, model = a.model });
                         attSrcPairs.Add(new Tuple<string, string>(srcPath, pkgPath));

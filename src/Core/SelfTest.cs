@@ -86,17 +86,17 @@ namespace Tortebex.Catalog.Core
                     var issues = PackageValidator.Validate(pkg);
                     check("目录包校验无 ERROR (" + issues.Count(i => i.Severity == "ERROR") + " 错误, " + issues.Count(i => i.Severity == "WARNING") + " 警告)", issues.All(i => i.Severity != "ERROR"));
                     // 手册页附件回归: manual 必须读得出且不小于 1000 字节
-                    Series msWeb = cat.series.FirstOrDefault(delegate(Series x) { return x.attachments != null && x.attachments.Any(delegate(Attachment t) { return t.kind == "manual"; }); });
-                    if (msWeb != null)
+                    Series manualSeries = cat.series.FirstOrDefault(delegate(Series x) { return x.attachments != null && x.attachments.Any(delegate(Attachment t) { return t.kind == "manual"; }); });
+                    if (manualSeries != null)
                     {
-                        Attachment man = msWeb.attachments.First(delegate(Attachment x) { return x.kind == "manual"; });
+                        Attachment man = manualSeries.attachments.First(delegate(Attachment x) { return x.kind == "manual"; });
                         byte[] manBytes = null;
                         // A read error is swallowed, so a missing manual shows up as one FAIL
                         // instead of aborting the rest of the run.
                         try { manBytes = pkg.ReadAsset(man.path); } catch { }
                         // A readable manual must be larger than 1000 bytes. A file that exists but
                         // is tiny still fails.
-                        check("手册页附件可读 (" + msWeb.code + " " + man.path + ")", manBytes != null && manBytes.Length > 1000);
+                        check("手册页附件可读 (" + manualSeries.code + " " + man.path + ")", manBytes != null && manBytes.Length > 1000);
                     }
                     // 全系列逐参数可选值回归: 每个参数至少 1 个可选值(不能整体卡死), 且完整选型有 ≥1 变体
                     foreach (Series ss in cat.series)
@@ -135,8 +135,8 @@ namespace Tortebex.Catalog.Core
                         if (r1.If != null && r1.Then != null && r1.If.Op == "eq" && r1.Then.Op == "in")
                         {
                             Configurator cm = new Configurator(ms);
-                            Dictionary<string, object> setBore = new Dictionary<string, object> { { r1.If.Param, r1.If.Value } };
-                            var o2 = cm.AllowedOptions(setBore);
+                            Dictionary<string, object> setIf = new Dictionary<string, object> { { r1.If.Param, r1.If.Value } };
+                            var o2 = cm.AllowedOptions(setIf);
                             List<object> vals;
                             if (o2.TryGetValue(r1.Then.Param, out vals))
                             {
@@ -241,25 +241,25 @@ namespace Tortebex.Catalog.Core
                         // stroke 100 removes 6 more, leaving 72.
                         check("样例: SC 有效变体 72 个 (实际 " + valid.Count + ")", valid.Count == 72);
                         check("样例: 有效变体全部满足规则", valid.All(delegate(Variant v) { return !cfg.RuleViolated(v); }));
-                        Dictionary<string, object> pre7 = new Dictionary<string, object> { { "bore", 16 } };
-                        var o7 = cfg.AllowedOptions(pre7);
+                        Dictionary<string, object> preBore16 = new Dictionary<string, object> { { "bore", 16 } };
+                        var optsBore16 = cfg.AllowedOptions(preBore16);
                         // Options are converted to int and sorted so the check does not depend on
                         // the order or numeric type that AllowedOptions returns.
-                        var strokes7 = o7["stroke"].Select(delegate(object o) { return Convert.ToInt32(o, CultureInfo.InvariantCulture); }).OrderBy(delegate(int x) { return x; }).ToList();
-                        check("样例: R1 缸径16→行程仅25/50", strokes7.Count == 2 && strokes7[0] == 25 && strokes7[1] == 50);
-                        check("样例: R2 缸径16→磁石仅空值", o7["magnet"].Count == 1 && string.IsNullOrEmpty(Convert.ToString(o7["magnet"][0])));
-                        Dictionary<string, object> pre8 = new Dictionary<string, object> { { "magnet", "S" } };
-                        var o8 = cfg.AllowedOptions(pre8);
-                        var bores8 = o8["bore"].Select(delegate(object o) { return Convert.ToInt32(o, CultureInfo.InvariantCulture); }).ToList();
+                        var strokesBore16 = optsBore16["stroke"].Select(delegate(object o) { return Convert.ToInt32(o, CultureInfo.InvariantCulture); }).OrderBy(delegate(int x) { return x; }).ToList();
+                        check("样例: R1 缸径16→行程仅25/50", strokesBore16.Count == 2 && strokesBore16[0] == 25 && strokesBore16[1] == 50);
+                        check("样例: R2 缸径16→磁石仅空值", optsBore16["magnet"].Count == 1 && string.IsNullOrEmpty(Convert.ToString(optsBore16["magnet"][0])));
+                        Dictionary<string, object> preMagnetS = new Dictionary<string, object> { { "magnet", "S" } };
+                        var optsMagnetS = cfg.AllowedOptions(preMagnetS);
+                        var boresMagnetS = optsMagnetS["bore"].Select(delegate(object o) { return Convert.ToInt32(o, CultureInfo.InvariantCulture); }).ToList();
                         // With magnet S, only bores 25, 32 and 40 remain, which gives three
                         // values.
-                        check("样例: R2 磁石S→缸径不含16", !bores8.Contains(16) && bores8.Count == 3);
-                        Dictionary<string, object> pre9 = new Dictionary<string, object> { { "mount", "CB" } };
-                        var o9 = cfg.AllowedOptions(pre9);
-                        var strokes9 = o9["stroke"].Select(delegate(object o) { return Convert.ToInt32(o, CultureInfo.InvariantCulture); }).ToList();
+                        check("样例: R2 磁石S→缸径不含16", !boresMagnetS.Contains(16) && boresMagnetS.Count == 3);
+                        Dictionary<string, object> preMountCB = new Dictionary<string, object> { { "mount", "CB" } };
+                        var optsMountCB = cfg.AllowedOptions(preMountCB);
+                        var strokesMountCB = optsMountCB["stroke"].Select(delegate(object o) { return Convert.ToInt32(o, CultureInfo.InvariantCulture); }).ToList();
                         // With mount CB, only strokes 25, 50 and 75 remain, which gives three
                         // values.
-                        check("样例: R3 中摆CB→行程不含100", !strokes9.Contains(100) && strokes9.Count == 3);
+                        check("样例: R3 中摆CB→行程不含100", !strokesMountCB.Contains(100) && strokesMountCB.Count == 3);
                         // MAQ 样例 (系列 2)
                         Series maq = cat.series[1];
                         check("样例: 系列2 = MAQ", maq.code == "MAQ");
@@ -269,8 +269,8 @@ namespace Tortebex.Catalog.Core
                         check("样例: MAQ 缸径6→行程仅10/20", strokesMaq.Count == 2 && strokesMaq[0] == 10 && strokesMaq[1] == 20);
                         Variant maqHit = cfgMaq.Resolve(new Dictionary<string, object> { { "bore", 10 }, { "stroke", 40 }, { "magnet", "S" }, { "mount", "LB" } });
                         check("样例: MAQ 选型命中 MAQ10x40S-LB", maqHit != null && maqHit.modelCode == "MAQ10x40S-LB");
-                        Dictionary<string, object> final7 = new Dictionary<string, object> { { "bore", 32 }, { "stroke", 50 }, { "magnet", "S" }, { "mount", "LB" } };
-                        Variant v1 = cfg.Resolve(final7);
+                        Dictionary<string, object> finalSel = new Dictionary<string, object> { { "bore", 32 }, { "stroke", 50 }, { "magnet", "S" }, { "mount", "LB" } };
+                        Variant v1 = cfg.Resolve(finalSel);
                         check("样例: 完整选型命中 SC32x50S-LB", v1 != null && v1.modelCode == "SC32x50S-LB");
                         string s1 = pkg.ExtractStep(v1, tmp);
                         string t1 = File.ReadAllText(s1);
@@ -323,10 +323,10 @@ namespace Tortebex.Catalog.Core
                             code = "SC", nameZh = "SC 系列标准气缸", nameEn = "SC Series Standard Cylinder",
                             parameters = new List<ParameterDef>
                             {
-                                new ParameterDef { code = "bore", nameZh = "缸径", nameEn = "Bore", unit = "mm", @type = "number", values = new List<object> { 16, 25, 32, 40 } },
-                                new ParameterDef { code = "stroke", nameZh = "行程", nameEn = "Stroke", unit = "mm", @type = "number", values = new List<object> { 25, 50, 75, 100 } },
-                                new ParameterDef { code = "magnet", nameZh = "磁石", nameEn = "Magnet", unit = "", @type = "enum", values = new List<object> { "", "S" } },
-                                new ParameterDef { code = "mount", nameZh = "安装方式", nameEn = "Mounting", unit = "", @type = "enum", values = new List<object> { "FA", "LB", "CB" } }
+                                new ParameterDef { code = "bore", nameZh = "缸径", nameEn = "Bore", unit = "mm", type = "number", values = new List<object> { 16, 25, 32, 40 } },
+                                new ParameterDef { code = "stroke", nameZh = "行程", nameEn = "Stroke", unit = "mm", type = "number", values = new List<object> { 25, 50, 75, 100 } },
+                                new ParameterDef { code = "magnet", nameZh = "磁石", nameEn = "Magnet", unit = "", type = "enum", values = new List<object> { "", "S" } },
+                                new ParameterDef { code = "mount", nameZh = "安装方式", nameEn = "Mounting", unit = "", type = "enum", values = new List<object> { "FA", "LB", "CB" } }
                             },
                             rules = new List<Rule>
                             {
