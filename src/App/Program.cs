@@ -220,6 +220,7 @@ namespace Tortebex.Catalog.App
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample"),
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "sample"),
             };
+            string besideExe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "catalog.opc"));
             foreach (string d in probes)
             {
                 try
@@ -227,7 +228,7 @@ namespace Tortebex.Catalog.App
                     if (!Directory.Exists(d)) continue;
                     // catalog.opc beside the exe is left to TryOpenEmbedded, which falls back to
                     // the embedded package when that file is corrupt.
-                    string[] f = Directory.GetFiles(d, "*.opc").Where(x => !string.Equals(Path.GetFullPath(x), Path.Combine(Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory), "catalog.opc"), StringComparison.OrdinalIgnoreCase)).ToArray();
+                    string[] f = Directory.GetFiles(d, "*.opc").Where(x => !string.Equals(Path.GetFullPath(x), besideExe, StringComparison.OrdinalIgnoreCase)).ToArray();
                     // Returns the first file listed in the first folder that has one. The order
                     // within a folder is not defined.
                     if (f.Length > 0) return f[0];

@@ -27,7 +27,6 @@ namespace Tortebex.Catalog.Core
 
         public static OpcPackage Open(string path)
         {
-            OpcPackage p = new OpcPackage { Path = path };
             // FileShare.ReadWrite: 包可能被同时重写;整包读入内存后即释放文件句柄。
             byte[] data;
             // The whole file is copied into memory, so the file handle is released before the zip
@@ -38,11 +37,8 @@ namespace Tortebex.Catalog.Core
                 stream.CopyTo(ms);
                 data = ms.ToArray();
             }
-            p._stream = new MemoryStream(data);
-            // A corrupt zip or catalogue disposes what was opened before the error is passed on.
-            try { p._zip = new ZipArchive(p._stream, ZipArchiveMode.Read); p.LoadCatalog(); }
-            catch { p.Dispose(); throw; }
-            return p;
+            // OpenStream takes the in-memory copy and disposes it if the zip or catalogue fails.
+            return OpenStream(new MemoryStream(data), path);
         }
 
         /// <summary>从任意 Stream 打开包(如 HTTP 下发不落盘)。流由本对象持有。</summary>
